@@ -20,7 +20,6 @@ namespace AttendanceManager
         {
             try
             {
-                Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
                 Application.EnableVisualStyles();
                 Application.SetCompatibleTextRenderingDefault(false);
 

@@ -931,7 +931,7 @@ namespace AttendanceManager.Database
                 // dictionary. The HashSet inside is a shared reference, so the types added below
                 // show up even before that write.
                 var entry = result[empCode];
-                foreach (var t in types.Split(',', StringSplitOptions.RemoveEmptyEntries))
+                foreach (var t in types.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
                     entry.Types.Add(t.Trim());
                 // Higher priv number = higher permission
                 if (priv > entry.Priv) entry = (entry.Types, priv);
@@ -1256,15 +1256,15 @@ namespace AttendanceManager.Database
                 {
                     usedDevCodes.Add(id);
                     // Name, card and password are trimmed and compared ignoring case. All three
-                    // equal gives InSync; any difference gives SoftwareEdited. Example: names "Ana
+                    // equal gives Synced; any difference gives Mismatch. Example: names "Ana
                     // " and "ana" still match, but a card number differing by one digit marks the
-                    // pair SoftwareEdited.
+                    // pair Mismatch.
                     bool nm = string.Equals((se.EmployeeName ?? "").Trim(), (dev.EmployeeName ?? "").Trim(), StringComparison.OrdinalIgnoreCase);
                     bool cd = string.Equals((se.CardNo ?? "").Trim(), (dev.CardNo ?? "").Trim(), StringComparison.OrdinalIgnoreCase);
                     bool pw = string.Equals((se.Password ?? "").Trim(), (dev.Password ?? "").Trim(), StringComparison.OrdinalIgnoreCase);
                     result.Add(new SyncRecord
                     {
-                        State = nm && cd && pw ? SyncState.InSync : SyncState.SoftwareEdited,
+                        State = nm && cd && pw ? SyncState.Synced : SyncState.Mismatch,
                         BiometricId = id,
                         SoftwareEmployee = se,
                         DeviceEmployee = dev
@@ -1383,7 +1383,7 @@ namespace AttendanceManager.Database
             // matching no employee by BiometricId or EmpCode; the second finds a matched pair
             // whose trimmed, lower-cased names differ. Card, password and office-only employees
             // are not checked, so this can return false while GetSyncClassificationBySerial
-            // reports SoftwareEdited or SoftwareOnly records.
+            // reports Mismatch or SoftwareOnly records.
             cmd.CommandText = @"
                     SELECT (
                         EXISTS (

@@ -7,7 +7,6 @@
  * is empty.
  */
 using AttendanceManager.Models;
-using AttendanceManager.Services;
 
 namespace AttendanceManager.Forms
 {

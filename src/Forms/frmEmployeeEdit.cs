@@ -171,7 +171,6 @@ public class frmEmployeeEdit : Form
                 txtCardNo.Text = (val.Length == 0 && txtCardNo.Text.Length > 0) ? "0" : val;
             };
         txtPassword = AddField(colR, "Password",        MakeTxt());
-            txtPassword.PlaceholderText = "Numeric PIN (optional)";
             txtPassword.KeyPress += (s, ev) =>
             {
                 if (!char.IsControl(ev.KeyChar) && !char.IsDigit(ev.KeyChar))

@@ -112,8 +112,7 @@ namespace AttendanceManager.Forms
             {
                 Width = (int)(260 * S), Height = 30,
                 Font = new Font("Segoe UI", 9F),
-                Margin = new Padding(0, 4, 8, 4),
-                PlaceholderText = "Search name / code / dept..."
+                Margin = new Padding(0, 4, 8, 4)
             };
 
             // Two action rows, each wrapping so nothing is clipped on any width
@@ -1913,7 +1912,7 @@ namespace AttendanceManager.Forms
             // Fingerprint slots found per user
             var templateNums = new Dictionary<int, List<int>>();
 
-            var prog = new ProgressDialog($"Reading employees from '{dev.DeviceName}'...", 1, isMarquee: true);
+            var prog = new ProgressDialog($"Reading employees from '{dev.DeviceName}'...", 1, indeterminate: true);
             prog.Show(this);
             Application.DoEvents();
 
@@ -2179,7 +2178,7 @@ namespace AttendanceManager.Forms
                 return;
 
             // ── Save device snapshot ───────────────────────────────
-            var snapProg = new ProgressDialog($"Saving snapshot for '{dev.DeviceName}'...", 1, isMarquee: true);
+            var snapProg = new ProgressDialog($"Saving snapshot for '{dev.DeviceName}'...", 1, indeterminate: true);
             snapProg.Show(this);
             Application.DoEvents();
 

@@ -83,8 +83,12 @@ namespace AttendanceManager.Forms
                 int textColor    = 0xFFFFFF;
                 // The size 4 is the byte size of the int colour passed by reference; the returned
                 // result is not checked.
-                DwmSetWindowAttribute(Handle, DWMWA_CAPTION_COLOR, ref captionColor, 4);
-                DwmSetWindowAttribute(Handle, DWMWA_TEXT_COLOR,    ref textColor,    4);
+                try
+                {
+                    DwmSetWindowAttribute(Handle, DWMWA_CAPTION_COLOR, ref captionColor, 4);
+                    DwmSetWindowAttribute(Handle, DWMWA_TEXT_COLOR,    ref textColor,    4);
+                }
+                catch { }
                 ApplyDarkTaskbarIcon();
                 CheckForUpdateOnStartup();
             };

@@ -229,7 +229,6 @@ namespace AttendanceManager.Forms
             {
                 Width = 150,
                 Font = new Font("Segoe UI", 9F),
-                PlaceholderText = "Name / Code...",
                 Margin = new Padding(0, 4, 8, 4),
             };
             pnlFilter.Controls.Add(txtEmpSearch);

@@ -85,8 +85,12 @@ namespace AttendanceManager.Forms
                 // Titlebar color and icons
                 int captionColor = 0x00331A21;
                 int textColor    = 0x00FFFFFF;
-                DwmSetWindowAttribute(Handle, DWMWA_CAPTION_COLOR, ref captionColor, 4);
-                DwmSetWindowAttribute(Handle, DWMWA_TEXT_COLOR,    ref textColor,    4);
+                try
+                {
+                    DwmSetWindowAttribute(Handle, DWMWA_CAPTION_COLOR, ref captionColor, 4);
+                    DwmSetWindowAttribute(Handle, DWMWA_TEXT_COLOR,    ref textColor,    4);
+                }
+                catch { /* no dwmapi outside Windows */ }
 
                 // Apply the taskbar icon for the taskbar preview and Alt+Tab
                 ApplyDarkTaskbarIcon();
@@ -497,7 +501,7 @@ namespace AttendanceManager.Forms
 
         static TextBox TB(string ph) =>
             new TextBox{ Font=new Font("Segoe UI",11f), BorderStyle=BorderStyle.FixedSingle,
-                         BackColor=Color.White, ForeColor=Color.FromArgb(26,18,40), PlaceholderText=ph };
+                         BackColor=Color.White, ForeColor=Color.FromArgb(26,18,40) };
 
         static ComboBox CB(string[] items)
         {

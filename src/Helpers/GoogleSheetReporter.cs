@@ -27,7 +27,12 @@ namespace AttendanceManager.Helpers
         /// Only one payload is kept, so a later failed send overwrites an earlier queued one.
         /// </summary>
         const string PendingPayloadKey = "PendingSignupPayload";
-        const string ScriptUrl = @"https://script.google.com/macros/s/YOUR_SCRIPT_DEPLOYMENT_ID/exec";
+        /// <summary>
+        /// The environment variable ATTENDANCE_SCRIPT_URL, when set, points both calls elsewhere,
+        /// such as at the stand-in endpoint in stubs/ on this machine.
+        /// </summary>
+        static string ScriptUrl => Environment.GetEnvironmentVariable("ATTENDANCE_SCRIPT_URL")
+            ?? @"https://script.google.com/macros/s/YOUR_SCRIPT_DEPLOYMENT_ID/exec";
 
         /// <summary>
         /// The timestamp is UTC in a fixed format and a blank industry is sent as "—"; the other
