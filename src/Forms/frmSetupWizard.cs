@@ -228,6 +228,9 @@ namespace AttendanceManager.Forms
         void ShowForm()
         {
             pnlWelcome.Visible = false;
+            // Sized first: Mono leaves a hidden docked panel at its default size, and its empty
+            // scroll area then throws when shown.
+            pnlForm.Size       = ClientSize;
             pnlForm.Visible    = true;
             pnlForm.BringToFront();
             txtAdminName?.Focus();
