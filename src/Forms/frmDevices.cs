@@ -1060,13 +1060,13 @@ namespace AttendanceManager.Forms
                 var credTypes = result.Item3;
                 var privileges = result.Item4;
 
-                // The snapshot key is the serial cached at connect when there is one, otherwise
-                // the machine number as text.
+                // The snapshot key is the serial cached at connect when there is one (not the "—"
+                // placeholder of an unread serial), otherwise the machine number as text.
                 string serial = d.MachineNumber.ToString();
                 if (_infoCache.ContainsKey(d.Id))
                 {
                     var info = _infoCache[d.Id];
-                    if (!string.IsNullOrWhiteSpace(info.Serial))
+                    if (!string.IsNullOrWhiteSpace(info.Serial) && info.Serial != "—")
                         serial = info.Serial.Trim();
                 }
 
@@ -1118,13 +1118,13 @@ namespace AttendanceManager.Forms
                 _main.RefreshCounts();
                 _main.RefreshSyncBadge();
 
-                // When not blank, the product code goes into the fingerprint store's device.info
-                // below.
+                // When read (not blank or the "—" placeholder), the product code goes into the
+                // fingerprint store's device.info below.
                 string productCode = "";
                 if (_infoCache.ContainsKey(d.Id))
                 {
                     var info = _infoCache[d.Id];
-                    if (!string.IsNullOrWhiteSpace(info.ProductCode)) productCode = info.ProductCode.Trim();
+                    if (!string.IsNullOrWhiteSpace(info.ProductCode) && info.ProductCode != "—") productCode = info.ProductCode.Trim();
                 }
 
                 // These flags decide whether the second worker pass runs at all: it needs at least
