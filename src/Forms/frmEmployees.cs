@@ -957,7 +957,7 @@ namespace AttendanceManager.Forms
                 // and including offline ones. It clears the master record, the snapshot row keyed
                 // by BiometricId or EmpCode, and the device-access list.
                 DbManager.DeleteEmployee(emp.EmpCode);
-                DbManager.DeleteEmployeeFromSnapshot(emp.BiometricId ?? emp.EmpCode);
+                DbManager.DeleteEmployeeFromSnapshot(!string.IsNullOrEmpty(emp.BiometricId) ? emp.BiometricId : emp.EmpCode);
                 DbManager.SaveEmployeeDeviceAccess(emp.EmpCode, new List<int>());
             }
 
@@ -1196,7 +1196,7 @@ namespace AttendanceManager.Forms
                         // Write to device snapshot.
                         DbManager.UpsertDeviceSnapshot(
                             _pushSn, machineNum, dev.DeviceName,
-                            emp.BiometricId ?? emp.EmpCode, emp.EmployeeName,
+                            credKey, emp.EmployeeName,
                             emp.IsActive,
                             string.Join(",", pushedCreds),
                             privilege,
@@ -1386,7 +1386,7 @@ namespace AttendanceManager.Forms
                                     DbManager.RegisterDeviceSerial(_bSn, dev.DeviceName, machineNum);
                                     DbManager.UpsertDeviceSnapshot(
                                         _bSn, machineNum, dev.DeviceName,
-                                        emp.BiometricId ?? emp.EmpCode, emp.EmployeeName,
+                                        credKey, emp.EmployeeName,
                                         emp.IsActive, string.Join(",", pCreds), privilege,
                                         emp.CardNo ?? "", emp.Password ?? "");
                                 }
