@@ -209,6 +209,8 @@ public class frmDeviceSync : Form
             EnableHeadersVisualStyles = false,
             DefaultCellStyle = new()
             {
+                // Set here as Mono, unlike .NET, does not fill a replaced style's blanks from the grid.
+                Font = new("Segoe UI", 9f), ForeColor = Color.FromArgb(33, 37, 41),
                 SelectionForeColor = Color.FromArgb(33, 37, 41),
             },
         };
