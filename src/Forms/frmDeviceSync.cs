@@ -804,8 +804,8 @@ public class frmDeviceSync : Form
                     emp.IsActive,
                     string.Join(",", pushed),
                     credCode,
-                    "",
-                    "");
+                    emp.CardNo ?? "",
+                    emp.Password ?? "");
 
                 LoadClassification();
                 MessageBox.Show(
@@ -909,7 +909,7 @@ public class frmDeviceSync : Form
                     DbManager.UpsertDeviceSnapshot(
                         _selectedSerial!, machNo, dev.DeviceName,
                         emp.BiometricId ?? emp.EmpCode, emp.EmployeeName,
-                        emp.IsActive, string.Join(",", pushed), credCode, "", "");
+                        emp.IsActive, string.Join(",", pushed), credCode, emp.CardNo ?? "", emp.Password ?? "");
                 }
                 else
                 {
