@@ -108,7 +108,7 @@ public class ConflictResolutionDialog : Form
         });
         pnlHeader.Controls.Add(new Label
         {
-            Text      = $"{mismatches} difference(s) found. Tick which value to keep per field, then Save && Push.",
+            Text      = $"{mismatches} difference(s) found. Tick which value to keep per field, then Save & Push.",
             Font      = new Font("Segoe UI", 8.5f),
             ForeColor = Color.FromArgb(255, 200, 200),
             Left      = 14, Top = 38, Width = formW - 28, Height = 22,
