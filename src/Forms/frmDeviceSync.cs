@@ -794,12 +794,12 @@ public class frmDeviceSync : Form
                 }
 
                 // The snapshot row is keyed by biometric ID, or by employee code when that is
-                // null, so that the next classification matches it to this employee.
+                // empty (credKey), so that the next classification matches it to this employee.
                 DbManager.UpsertDeviceSnapshot(
                     _selectedSerial!,
                     machNo,
                     dev.DeviceName,
-                    emp.BiometricId ?? emp.EmpCode,
+                    credKey,
                     emp.EmployeeName,
                     emp.IsActive,
                     string.Join(",", pushed),
@@ -908,7 +908,7 @@ public class frmDeviceSync : Form
                     }
                     DbManager.UpsertDeviceSnapshot(
                         _selectedSerial!, machNo, dev.DeviceName,
-                        emp.BiometricId ?? emp.EmpCode, emp.EmployeeName,
+                        credKey, emp.EmployeeName,
                         emp.IsActive, string.Join(",", pushed), credCode, emp.CardNo ?? "", emp.Password ?? "");
                 }
                 else
