@@ -209,6 +209,8 @@ public class frmDeviceSync : Form
             EnableHeadersVisualStyles = false,
             DefaultCellStyle = new()
             {
+                // Set here as Mono, unlike .NET, does not fill a replaced style's blanks from the grid.
+                Font = new("Segoe UI", 9f), ForeColor = Color.FromArgb(33, 37, 41),
                 SelectionForeColor = Color.FromArgb(33, 37, 41),
             },
         };
@@ -792,18 +794,18 @@ public class frmDeviceSync : Form
                 }
 
                 // The snapshot row is keyed by biometric ID, or by employee code when that is
-                // null, so that the next classification matches it to this employee.
+                // empty (credKey), so that the next classification matches it to this employee.
                 DbManager.UpsertDeviceSnapshot(
                     _selectedSerial!,
                     machNo,
                     dev.DeviceName,
-                    emp.BiometricId ?? emp.EmpCode,
+                    credKey,
                     emp.EmployeeName,
                     emp.IsActive,
                     string.Join(",", pushed),
                     credCode,
-                    "",
-                    "");
+                    emp.CardNo ?? "",
+                    emp.Password ?? "");
 
                 LoadClassification();
                 MessageBox.Show(
@@ -906,8 +908,8 @@ public class frmDeviceSync : Form
                     }
                     DbManager.UpsertDeviceSnapshot(
                         _selectedSerial!, machNo, dev.DeviceName,
-                        emp.BiometricId ?? emp.EmpCode, emp.EmployeeName,
-                        emp.IsActive, string.Join(",", pushed), credCode, "", "");
+                        credKey, emp.EmployeeName,
+                        emp.IsActive, string.Join(",", pushed), credCode, emp.CardNo ?? "", emp.Password ?? "");
                 }
                 else
                 {
