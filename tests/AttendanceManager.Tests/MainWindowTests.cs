@@ -95,11 +95,11 @@ namespace AttendanceManager.Tests
             }
 
             Environment.SetEnvironmentVariable("ATTENDANCE_SCRIPT_URL", "http://127.0.0.1:9/");
-            GoogleSheetReporter.SubmitOrQueueAsync("{\"adminName\":\"Queued\"}").Wait();
+            Task.Run(() => GoogleSheetReporter.SubmitOrQueueAsync("{\"adminName\":\"Queued\"}")).Wait();
             Assert.Contains("Queued", DbManager.GetSetting("PendingSignupPayload"));
 
             using var endpoint = new Endpoint("{}");
-            GoogleSheetReporter.TryFlushPendingAsync().Wait();
+            Task.Run(GoogleSheetReporter.TryFlushPendingAsync).Wait();
             Assert.Equal("{\"adminName\":\"Queued\"}", endpoint.Posts.Single());
             Assert.Equal("", DbManager.GetSetting("PendingSignupPayload"));
         }
