@@ -161,6 +161,17 @@ namespace AttendanceManager.Tests
         }
 
         [Fact]
+        public void SyncTimeSetsTheSelectedTerminalsClockToThePcs()
+        {
+            OpenView(Terminal.Replace("clock-offset 0", "clock-offset 7200"));
+            Connect();
+            Assert.StartsWith(DateTime.Now.AddHours(2).ToString("yyyy-MM-dd HH"), Info("lblInfoTime").Replace("   ", " "));
+            // BtnSyncTime_Click's worker, without its closing message box.
+            Assert.True(SBXPCDLL.SetDeviceTime(((Device)Reflect.Call(view, "SelectedDevice")).MachineNumber));
+            Assert.Contains("clock-offset 0", File.ReadAllText(Path.Combine(Terminals, "127.0.0.1_5005.txt")));
+        }
+
+        [Fact]
         public void DiagnosticsListsIdentityStatusAndDecodedSettings()
         {
             OpenView(Terminal);
