@@ -66,7 +66,7 @@ public class RoundedButton : Button
         var rect = ClientRectangle;
         if (rect.Width <= 0 || rect.Height <= 0) return;
 
-        using (var corner = new SolidBrush(OpaqueParentBackColor()))
+        using (var corner = new SolidBrush(UiKit.OpaqueBackColor(Parent)))
             g.FillRectangle(corner, rect);
 
         Color face = Enabled ? BackColor : Theme.ButtonDisabled;
@@ -94,16 +94,5 @@ public class RoundedButton : Button
         TextRenderer.DrawText(g, Text, Font, textRect, text, flags);
 
         Paint?.Invoke(this, e);
-    }
-
-    /// <summary>
-    /// The first fully opaque BackColor up the parent chain, so the corners match what shows
-    /// through a transparent FlowLayoutPanel.
-    /// </summary>
-    private Color OpaqueParentBackColor()
-    {
-        for (var p = Parent; p != null; p = p.Parent)
-            if (p.BackColor.A == 255) return p.BackColor;
-        return SystemColors.Control;
     }
 }
