@@ -130,12 +130,13 @@ namespace AttendanceManager.Tests
         }
 
         // PushSingle and Push All end in a message box, so this drives the call they make to the
-        // terminal, on the disabled device as they do.
+        // terminal, on the disabled device as they do, and the snapshot row they then write.
         [Fact]
-        public void PushWritesNameCardAndEncodedPinToTheTerminal()
+        public void PushWritesNameCardAndEncodedPinToTheTerminalAndComesBackSynced()
         {
             Connect();
-            var emp = new Employee { EmpCode = "7", BiometricId = "7", EmployeeName = "Gina Ortiz", CardNo = "555", Password = "42" };
+            Emp("7", "Gina Ortiz", card: "555", pw: "42", bio: "");
+            var emp = DbManager.GetEmployees().Single(e => e.EmpCode == "7");
             SBXPCDLL.EnableDevice(Mach, 0);
             Assert.True(frmEmployees.PushOneEmployee(Mach, emp.EnrollNumber, emp, null, out string err, 0), err);
             SBXPCDLL.EnableDevice(Mach, 1);
@@ -144,6 +145,11 @@ namespace AttendanceManager.Tests
             Assert.Contains("user 7 0 1 Gina Ortiz", file);
             Assert.Contains("enroll 7 11 555", file);
             Assert.Contains("enroll 7 15 53", file);
+
+            // No BiometricId, so the row goes under the code, with the card and PIN pushed.
+            string credKey = !string.IsNullOrEmpty(emp.BiometricId) ? emp.BiometricId : emp.EmpCode;
+            DbManager.UpsertDeviceSnapshot("SIM1", Mach, "Gate", credKey, emp.EmployeeName, emp.IsActive, "Card,PW", 0, emp.CardNo ?? "", emp.Password ?? "");
+            Assert.Equal(SyncState.Synced, DbManager.GetSyncClassificationBySerial("SIM1").Single(r => r.BiometricId == "7").State);
         }
 
         // Save ends in a message box, so this checks the rows the dialog offers: one per field
