@@ -438,13 +438,13 @@ namespace AttendanceManager.Forms
         /// <summary>
         /// Shared factory for the toolbar buttons; every caller here passes a border size of 1.
         /// </summary>
-        private static RoundedButton MkBtn(string text, Color bg, Color fg, Color border, int borderSz)
+        internal static RoundedButton MkBtn(string text, Color bg, Color fg, Color border, int borderSz)
             => new RoundedButton { Text = text, BackColor = bg, ForeColor = fg, Height = 32, AutoSize = true, Padding = new Padding(10, 0, 10, 0), Margin = new Padding(0, 4, 4, 4), Font = new Font("Segoe UI", 9F), BorderColor = border, BorderSize = borderSz };
         /// <summary>
         /// One-pixel vertical rule whose 8-pixel top and bottom margins centre it against the
         /// 32-pixel buttons beside it.
         /// </summary>
-        private static Panel MkSep() => new Panel { Width = 1, Height = 20, BackColor = Color.FromArgb(212, 206, 224), Margin = new Padding(2, 8, 2, 8) };
+        internal static Panel MkSep() => new Panel { Width = 1, Height = 20, BackColor = Color.FromArgb(212, 206, 224), Margin = new Padding(2, 8, 2, 8) };
 
         // =====================================================================
         // Data

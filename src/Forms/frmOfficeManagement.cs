@@ -81,7 +81,7 @@ namespace AttendanceManager.Forms
             btnEditShift   = MkBtn("✎ Edit", Theme.TextSecondary);
             btnDeleteShift = MkBtn("✕ Delete", Theme.Danger);
             Control shiftsSection = MakeSection("Shifts", gridShifts,
-                btnAddShift, MkSep(), btnEditShift, btnDeleteShift);
+                btnAddShift, frmDevices.MkSep(), btnEditShift, btnDeleteShift);
 
             // ── Departments and designations ───────────────────────────
             gridDepartments = MakeListGrid(dpi, "Department");
@@ -233,14 +233,11 @@ namespace AttendanceManager.Forms
         }
 
         /// <summary>
-        /// Toolbar button with a white face and the accent colour for its text and one-pixel border.
+        /// Toolbar button from the Devices view's factory, with a white face and the accent colour
+        /// for its text and one-pixel border.
         /// </summary>
         private static RoundedButton MkBtn(string text, Color accent)
-            => new RoundedButton { Text = text, BackColor = Color.White, ForeColor = accent, Height = 32, AutoSize = true, Padding = new Padding(10, 0, 10, 0), Margin = new Padding(0, 4, 4, 4), Font = new Font("Segoe UI", 9F), BorderColor = accent, BorderSize = 1 };
-        /// <summary>
-        /// One-pixel vertical rule between the create and modify buttons.
-        /// </summary>
-        private static Panel MkSep() => new Panel { Width = 1, Height = 20, BackColor = Color.FromArgb(212, 206, 224), Margin = new Padding(2, 8, 2, 8) };
+            => frmDevices.MkBtn(text, Color.White, accent, accent, 1);
 
         // =====================================================================
         // Data
