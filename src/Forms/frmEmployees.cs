@@ -1895,6 +1895,25 @@ namespace AttendanceManager.Forms
                 if (dev == null) return;
             }
 
+            int pulled = PullFromDevice(dev, question => MessageBox.Show(question, "Confirm Pull",
+                MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes);
+            if (pulled == 0) return;
+
+            MessageBox.Show(
+                $"Pull complete from '{dev.DeviceName}'!\n\n" +
+                $"  {pulled} employee(s) saved to device snapshot.\n\n" +
+                $"Click 'Device Sync' to review and import unrecognised employees into the master list.",
+                "Pull Complete", MessageBoxButtons.OK, MessageBoxIcon.Information);
+        }
+
+        /// <summary>
+        /// Pulls one connected terminal's users: fills blank office cards and PINs, stores the
+        /// templates, then, when confirm answers the question with true, writes every user with
+        /// its credentials, card and PIN into the terminal's snapshot. Returns the number of users
+        /// snapshotted, or 0 when the pull stopped.
+        /// </summary>
+        internal int PullFromDevice(AttendanceManager.Models.Device dev, Func<string, bool> confirm)
+        {
             int machineNum = dev.MachineNumber;
 
             // Read all users from device
@@ -1929,7 +1948,7 @@ namespace AttendanceManager.Forms
                         $"Error code: {errCode}\n\n" +
                         $"Try reconnecting the device and try again.",
                         "Read Failed", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                    return;
+                    return 0;
                 }
 
                 while (sbxpc.SBXPCDLL.GetAllUserID(machineNum, out int enrollNum, out _,
@@ -1997,7 +2016,7 @@ namespace AttendanceManager.Forms
                 prog.Close();
                 MessageBox.Show($"An error occurred while reading from '{dev.DeviceName}':\n{ex.Message}",
                     "Read Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                return;
+                return 0;
             }
 
             // An empty device ends the pull with nothing written locally.
@@ -2006,13 +2025,15 @@ namespace AttendanceManager.Forms
                 prog.Close();
                 MessageBox.Show($"No employees were found on '{dev.DeviceName}'.",
                     "No Employees Found", MessageBoxButtons.OK, MessageBoxIcon.Information);
-                return;
+                return 0;
             }
 
             // ── Download fingerprint templates to local store ──────────────────
             int templatesDownloaded = 0;
             int cardsUpdated        = 0;
             int passwordsSaved      = 0;
+            var devCards            = new Dictionary<int, string>();
+            var devPins             = new Dictionary<int, string>();
             string? fpSaveDir       = null;
 
             // Get device serial (used as folder name) and product code (stored as device.info)
@@ -2091,17 +2112,19 @@ namespace AttendanceManager.Forms
                     prog.UpdateLabel($"Reading card: user {enrollNum} ({name})...");
                     Application.DoEvents();
 
-                    // A card from slot 11 is copied only to a matched employee whose CardNo is
-                    // blank. Existing card numbers are never overwritten, and device users with no
-                    // matching employee get nothing.
+                    // Every card from slot 11 is kept for the snapshot. It is copied only to a
+                    // matched employee whose CardNo is blank: existing card numbers are never
+                    // overwritten, and device users with no matching employee get nothing.
                     if (sbxpc.SBXPCDLL.GetEnrollData1(machineNum, enrollNum, 11,
-                            out _, IntPtr.Zero, out int cardNum) &&
-                        cardNum > 0 &&
-                        empByEnroll.TryGetValue(enrollNum, out var empObj) &&
-                        string.IsNullOrWhiteSpace(empObj.CardNo))
+                            out _, IntPtr.Zero, out int cardNum) && cardNum > 0)
                     {
-                        DbManager.UpdateEmployeeCardNo(empObj.EmpCode, cardNum.ToString());
-                        cardsUpdated++;
+                        devCards[enrollNum] = cardNum.ToString();
+                        if (empByEnroll.TryGetValue(enrollNum, out var empObj) &&
+                            string.IsNullOrWhiteSpace(empObj.CardNo))
+                        {
+                            DbManager.UpdateEmployeeCardNo(empObj.EmpCode, devCards[enrollNum]);
+                            cardsUpdated++;
+                        }
                     }
                 }
 
@@ -2120,18 +2143,15 @@ namespace AttendanceManager.Forms
                         pwFound = sbxpc.SBXPCDLL.GetEnrollData1(machineNum, enrollNum, 10,
                             out _, IntPtr.Zero, out encPwd);
 
-                    // A decoded password fills only a blank local password. An empty decode, as
-                    // when the lowest nibble is 0, is not saved.
-                    if (pwFound && encPwd > 0 &&
+                    // Every decoded password is kept for the snapshot, and it fills only a blank
+                    // local password. An empty decode, as when the lowest nibble is 0, is not saved.
+                    devPins[enrollNum] = pwFound && encPwd > 0 ? DecodePassword(encPwd) : "";
+                    if (!string.IsNullOrEmpty(devPins[enrollNum]) &&
                         empByEnroll.TryGetValue(enrollNum, out var empForPw) &&
                         string.IsNullOrWhiteSpace(empForPw.Password))
                     {
-                        string pwd = DecodePassword(encPwd);
-                        if (!string.IsNullOrEmpty(pwd))
-                        {
-                            DbManager.UpdateEmployeePassword(empForPw.EmpCode, pwd);
-                            passwordsSaved++;
-                        }
+                        DbManager.UpdateEmployeePassword(empForPw.EmpCode, devPins[enrollNum]);
+                        passwordsSaved++;
                     }
                 }
             }
@@ -2168,14 +2188,13 @@ namespace AttendanceManager.Forms
             string extraLine = extraInfo.Count > 0 ? string.Join("\n", extraInfo) + "\n\n" : "";
 
             // Show confirmation — just download to snapshot; import via Device Sync
-            if (MessageBox.Show(
+            if (!confirm(
                 $"Found {deviceEmployees.Count} employee(s) on '{dev.DeviceName}'.\n\n" +
                 extraLine +
                 $"These will be saved to the device snapshot.\n" +
                 $"Use 'Device Sync' to review and import them into the master employee list.\n\n" +
-                $"Continue?",
-                "Confirm Pull", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
-                return;
+                $"Continue?"))
+                return 0;
 
             // ── Save device snapshot ───────────────────────────────
             var snapProg = new ProgressDialog($"Saving snapshot for '{dev.DeviceName}'...", 1, indeterminate: true);
@@ -2191,14 +2210,15 @@ namespace AttendanceManager.Forms
             try
             {
                 // Each user is upserted under its enroll number as text, with tags from userCreds,
-                // the highest privilege and the enable state. Card and password are passed as
-                // empty strings here.
+                // the highest privilege, the enable state, and the card and decoded PIN read
+                // above.
                 foreach (var (enrollNum, name, isActive) in deviceEmployees)
                 {
                     string credStr  = userCreds.ContainsKey(enrollNum) ? string.Join(",", userCreds[enrollNum]) : "";
                     int    privilege = userPrivilegeRaw.GetValueOrDefault(enrollNum);
                     DbManager.UpsertDeviceSnapshot(devSerial, dev.MachineNumber, dev.DeviceName,
-                        enrollNum.ToString(), name, isActive ? 1 : 0, credStr, privilege, "", "");
+                        enrollNum.ToString(), name, isActive ? 1 : 0, credStr, privilege,
+                        devCards.GetValueOrDefault(enrollNum), devPins.GetValueOrDefault(enrollNum));
                 }
             }
             finally { snapProg.Close(); }
@@ -2209,12 +2229,7 @@ namespace AttendanceManager.Forms
             _main.SetStatus($"Pull complete: {deviceEmployees.Count} employee(s) snapshotted from '{dev.DeviceName}'");
             // Refreshes the badge, since the new snapshot may have created sync issues.
             RefreshSyncBadge();
-
-            MessageBox.Show(
-                $"Pull complete from '{dev.DeviceName}'!\n\n" +
-                $"  {deviceEmployees.Count} employee(s) saved to device snapshot.\n\n" +
-                $"Click 'Device Sync' to review and import unrecognised employees into the master list.",
-                "Pull Complete", MessageBoxButtons.OK, MessageBoxIcon.Information);
+            return deviceEmployees.Count;
         }
 
         // ── DEVICE SYNC ────────────────────────────────────────

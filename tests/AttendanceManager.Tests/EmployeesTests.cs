@@ -2,7 +2,7 @@
  * The Employees view: the list and its columns, adding, CSV import and export, delete, push and
  * pull. The buttons' handlers all end in a MessageBox or a file dialog, so the tests drive the
  * methods below them: LoadEmployees, frmEmployeeEdit's save, ParseEmployeeCsv, PushOneEmployee,
- * SelectFpSourceDir and the PIN encoding.
+ * PullFromDevice, SelectFpSourceDir and the PIN encoding.
  */
 using System.IO;
 using AttendanceManager.Database;
@@ -195,6 +195,37 @@ namespace AttendanceManager.Tests
 
             Assert.False(frmEmployees.PushOneEmployee(953, 8, Emp("8", "Hal", card: "9"), null, out string err));
             Assert.Equal("no credentials; slot14 err=3, slot15 err=3", err);
+        }
+
+        /// <summary>
+        /// The pull below its device choice: office blanks are filled before the question, and a
+        /// Yes writes every user's card and PIN into the snapshot, whatever the office holds.
+        /// </summary>
+        [Fact]
+        public void PullFillsOfficeBlanksAndSnapshotsEveryCardAndPin()
+        {
+            File.WriteAllText(Path.Combine(Terminals, "127.0.0.1_5005.txt"), "serial T1\nproduct AM-T200\n" +
+                "user 1 1 1 Alice Martin\nenroll 1 11 10457821\nuser 2 0 1 Bob Chen\nenroll 2 11 20483311\nenroll 2 15 21554\n" +
+                "user 3 0 1 Carla Diaz\nenroll 3 15 6499\n");
+            DbManager.UpsertEmployee(Emp("2", "Bob Chen", card: "999"));
+            var dev = new Device { DeviceName = "Gate", MachineNumber = 53 };
+            var v = new frmEmployees(new frmMain());
+            string question = "";
+
+            Assert.True(SBXPCDLL.ConnectTcpip(53, "127.0.0.1", 5005, 0));
+            try
+            {
+                Assert.Equal(0, v.PullFromDevice(dev, q => { question = q; return false; }));
+                Assert.Contains("Found 3 employee(s) on 'Gate'.\n\n1 password(s) saved", question);
+                Assert.Empty(DbManager.GetDeviceSnapshotEmployees("T1"));
+                Assert.Equal(3, v.PullFromDevice(dev, _ => true));
+            }
+            finally { SBXPCDLL.Disconnect(53); }
+
+            var bob = DbManager.GetEmployees().Single();
+            Assert.Equal(("999", "1234"), (bob.CardNo, bob.Password));
+            Assert.Equal(new[] { ("1", "10457821", ""), ("2", "20483311", "1234"), ("3", "", "2580") },
+                DbManager.GetDeviceSnapshotEmployees("T1").OrderBy(e => e.BiometricId).Select(e => (e.BiometricId, e.CardNo, e.Password)));
         }
 
         [Fact]
