@@ -3,9 +3,9 @@
  * employee of one sync record differ, with a Software or Device choice for each. The constructor
  * trims and compares the three values once and stores them. BuildUI then lays out one table row
  * per mismatch and keeps that row's radio buttons in fields, which BtnOk_Click reads to pick the
- * final values. Saving writes the employee and the device snapshot through DbManager. Only when a
- * software value was chosen and the device is reported connected are the chosen values also
- * written to the device through SBXPCDLL.
+ * final values. Saving writes the employee through DbManager. Only when a software value was
+ * chosen and the device is reported connected are the chosen values also written to the device
+ * through SBXPCDLL; the device snapshot takes them once the device holds them.
  */
 using AttendanceManager.Database;
 using AttendanceManager.Models;
@@ -283,14 +283,7 @@ public class ConflictResolutionDialog : Form
         // is updated afterwards.
         DbManager.UpsertEmployee(emp);
 
-        // 2. update device snapshot in DB (so dashboard refreshes correctly)
-        if (_nameMismatch)
-            DbManager.UpdateDeviceSnapshotEmployeeName(_serial, _rec.BiometricId, useName);
-        // Card and password are written to the snapshot on every save, while the name is written
-        // only when it differed.
-        DbManager.SetDeviceSnapshotCredentials(_serial, _rec.BiometricId, useCard, usePw);
-
-        // 3. check anything actually changed — only push then
+        // 2. check anything actually changed — only push then
         bool somethingChanged =
             (_nameMismatch && _rdoNameSw?.Checked == true) ||
             (_cardMismatch && _rdoCardSw?.Checked == true && !string.IsNullOrWhiteSpace(useCard)) ||
@@ -302,6 +295,7 @@ public class ConflictResolutionDialog : Form
         // for a blank card gives false, so nothing is pushed and the message reports only the
         // database save.
         bool pushedToDevice = false;
+        string? pushError = null;
         // The conditions run left to right, so the connection callback is invoked only when a push
         // is wanted and BiometricId parses as an integer.
         if (somethingChanged && int.TryParse(_rec.BiometricId, out int userId) && _isConnected())
@@ -315,13 +309,16 @@ public class ConflictResolutionDialog : Form
             SBXPCDLL.EnableDevice(mc, 0);
             try
             {
+                // Each chosen write must be sent and accepted for the push to count.
+                bool sent = true;
                 // update display name if chosen
                 if (_nameMismatch && _rdoNameSw!.Checked)
-                    SBXPCDLL.SetUserName1(mc, userId, useName);
+                    sent &= SBXPCDLL.SetUserName1(mc, userId, useName);
 
                 // update card if chosen
-                if (_cardMismatch && _rdoCardSw!.Checked && !string.IsNullOrWhiteSpace(useCard) && int.TryParse(useCard, out int cardNum) && cardNum > 0)
-                    SBXPCDLL.SetEnrollData1(mc, userId, 11, privilege, IntPtr.Zero, cardNum);
+                if (_cardMismatch && _rdoCardSw!.Checked && !string.IsNullOrWhiteSpace(useCard))
+                    sent &= int.TryParse(useCard, out int cardNum) && cardNum > 0 &&
+                            SBXPCDLL.SetEnrollData1(mc, userId, 11, privilege, IntPtr.Zero, cardNum);
 
                 // update password if chosen
                 if (_pwMismatch && _rdoPwSw!.Checked && !string.IsNullOrWhiteSpace(usePw))
@@ -330,26 +327,37 @@ public class ConflictResolutionDialog : Form
                     // "A12" is saved locally but not sent. Likewise, the password is sent only
                     // when EncodePassword returns a value above zero.
                     int pwInt = frmEmployees.EncodePassword(usePw);
-                    if (pwInt > 0)
-                        SBXPCDLL.SetEnrollData1(mc, userId, 15, privilege, IntPtr.Zero, pwInt);
+                    sent &= pwInt > 0 && SBXPCDLL.SetEnrollData1(mc, userId, 15, privilege, IntPtr.Zero, pwInt);
                 }
-                // Reached once the writes return without throwing, including when a card or
-                // password was skipped by the checks above.
-                pushedToDevice = true;
+                pushedToDevice = sent;
+                if (!sent) pushError = "a chosen value was not sent, or the device refused it";
             }
-            catch { }
+            catch (Exception ex) { pushError = ex.Message; }
             finally
             {
                 try { SBXPCDLL.EnableDevice(mc, 1); } catch { }
             }
         }
 
+        // 3. update device snapshot in DB (so dashboard refreshes correctly), once the device
+        // holds the chosen values: nothing was to be pushed, or the push went through.
+        if (!somethingChanged || pushedToDevice)
+        {
+            if (_nameMismatch)
+                DbManager.UpdateDeviceSnapshotEmployeeName(_serial, _rec.BiometricId, useName);
+            // Card and password are written to the snapshot on every such save, while the name
+            // is written only when it differed.
+            DbManager.SetDeviceSnapshotCredentials(_serial, _rec.BiometricId, useCard, usePw);
+        }
+
         // With no software choices, the message says only that the database was saved. When a push
-        // was wanted but did not happen, for any of the reasons above, the not-connected text is
-        // added.
+        // was wanted but a write failed, the reason is added; when it did not happen for another
+        // reason above, the not-connected text is added.
         string msg = "Changes saved to database.";
         if (somethingChanged && pushedToDevice)
             msg += "\nYour choices were pushed to the device successfully.";
+        else if (somethingChanged && pushError != null)
+            msg += $"\n\nThe device was not updated: {pushError}";
         else if (somethingChanged && !pushedToDevice)
             msg += "\n\nDevice was not connected — database updated but device not pushed.\n" +
                    "Reconnect the device to apply the changes there.";

@@ -123,8 +123,8 @@ public class DeviceDiagnosticsForm : Form
             if (id == 20 && uint.TryParse(v, out uint rawIp))
                 v = $"{(rawIp>>24)&0xFF}.{(rawIp>>16)&0xFF}.{(rawIp>>8)&0xFF}.{rawIp&0xFF}";
             // Wiegand log mode gets a suffix: "1" becomes "1  (IN)", "2" becomes "2  (OUT)", and
-            // any other text gets "  (None)".
-            if (id == 26 && v != "FAILED") v += v == "1" ? "  (IN)" : v == "2" ? "  (OUT)" : "  (None)";
+            // any other value gets "  (None)"; an "ERROR" row gets none.
+            if (id == 26 && v != "ERROR") v += v == "1" ? "  (IN)" : v == "2" ? "  (OUT)" : "  (None)";
             Add("Settings", $"[{id}] {name}", v);
         }
 

@@ -115,8 +115,8 @@ public class DeviceDialog : Form
             Device.DeviceName    = name;
             Device.ConnectionType = "TCP"; // TCP only
             Device.IPAddress     = ip;
-            int port = 5005;
-            int.TryParse(txtPort.Text, out port); Device.Port = port;
+            // An empty or non-numeric port keeps the 5005 default.
+            Device.Port = int.TryParse(txtPort.Text, out int port) ? port : 5005;
             // A failed parse leaves machNum at 0, which the next line replaces with 1, as it does
             // any zero or negative entry.
             int machNum = 1; int.TryParse(txtMachineNum.Text, out machNum);

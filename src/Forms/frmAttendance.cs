@@ -542,8 +542,15 @@ namespace AttendanceManager.Forms
                 sb.AppendLine($"{r.EmpCode},{Q(r.EmployeeName)},{r.PunchDateTime:yyyy-MM-dd},{r.PunchDateTime:HH:mm:ss},{r.VerifyModeText},{r.DeviceMachineNumber}");
 
             // Encoding.UTF8 makes WriteAllText emit a byte-order mark before the text, and the
-            // call overwrites any existing file the user chose.
-            System.IO.File.WriteAllText(dlg.FileName, sb.ToString(), System.Text.Encoding.UTF8);
+            // call overwrites any existing file the user chose. A file that cannot be written is
+            // reported and nothing is counted as exported.
+            try { System.IO.File.WriteAllText(dlg.FileName, sb.ToString(), System.Text.Encoding.UTF8); }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Failed to write CSV file:\n" + ex.Message, "Export Error",
+                    MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return;
+            }
             _main.SetStatus($"Exported {_records.Count} records to {System.IO.Path.GetFileName(dlg.FileName)}");
             MessageBox.Show($"Exported {_records.Count} records successfully.", "Export Done");
         }

@@ -929,7 +929,8 @@ namespace AttendanceManager.Forms
 
             // Shown modally with this control as owner, so the grid cannot be used until the
             // diagnostics window closes.
-            new DeviceDiagnosticsForm(device.MachineNumber, device.DeviceName).ShowDialog(this);
+            using var dlg = new DeviceDiagnosticsForm(device.MachineNumber, device.DeviceName);
+            dlg.ShowDialog(this);
         }
 
         private void Grid_SelectionChanged(object sender, EventArgs e)
@@ -990,10 +991,8 @@ namespace AttendanceManager.Forms
 
                     try
                     {
-                        // A failed start returns the empty collections, which the caller reports
-                        // as no employees found.
                         if (!sbxpc.SBXPCDLL.ReadAllUserID(d.MachineNumber))
-                            return (users, fpSlots, credTypes, privileges);
+                            throw new InvalidOperationException("the device did not respond to the read command");
                         // The SDK yields one record per enrolled credential, so a user appears
                         // once per finger, card or password; the loop runs until the call returns
                         // false.
@@ -1048,10 +1047,13 @@ namespace AttendanceManager.Forms
                             }
                         }
                     }
-                    catch { }
+                    catch (Exception ex)
+                    {
+                        // A read that fails at the start or midway ends the pull before the
+                        // snapshot is cleared, and the catch below reports it.
+                        throw new InvalidOperationException("could not read the user list: " + ex.Message, ex);
+                    }
 
-                    // Reached both after the loop ends and after a swallowed throw, so a read that
-                    // fails midway still returns the users gathered so far.
                     return (users, fpSlots, credTypes, privileges);
                 });
 
@@ -1319,8 +1321,8 @@ namespace AttendanceManager.Forms
             }
             catch (Exception ex)
             {
-                // Any exception from the database writes or the file work ends the pull with this
-                // message; snapshot rows written before the throw remain.
+                // Any exception from the user read, the database writes or the file work ends the
+                // pull with this message; snapshot rows written before the throw remain.
                 _main.SetStatus($"'{d.DeviceName}': auto-pull failed — {ex.Message}");
             }
             finally
@@ -1351,9 +1353,10 @@ namespace AttendanceManager.Forms
 
             _main.SetStatus(ok ? "Time synchronized" : "Failed to sync time");
             MessageBox.Show(ok ? "Device time synchronized with PC time." : "Failed to sync time.", "Sync Time");
-            // Turns all six buttons back on at once; the per-device rules in UpdateButtonsState
-            // apply again on the next selection change, connect or disconnect.
+            // Turns all six buttons back on, then applies the per-device rules in
+            // UpdateButtonsState, so Connect stays off for a connected device.
             SetButtonsEnabled(true);
+            UpdateButtonsState();
         }
     }
 }

@@ -310,7 +310,15 @@ public class frmEmployeeEdit : Form
             // Friday and None.
             cboShift.SelectedIndex = 0;
         }
-        catch { cboShift.Items.Add("(None)"); cboShift.SelectedIndex = 0; }
+        catch
+        {
+            cboShift.Items.Add("(None)");
+            // The employee's stored shift stays selectable, with their own weekly offs, so Save
+            // keeps it.
+            if (!string.IsNullOrEmpty(_existing?.ShiftCode))
+                cboShift.Items.Add(new Shift { ShiftCode = _existing!.ShiftCode, FirstWeeklyOff = _existing.FirstWeeklyOff, SecondWeeklyOff = _existing.SecondWeeklyOff });
+            cboShift.SelectedIndex = 0;
+        }
     }
 
     private void LoadLookups()
@@ -330,7 +338,16 @@ public class frmEmployeeEdit : Form
             ac.AddRange(DbManager.GetDistinctBranches().ToArray());
             txtBranchName.AutoCompleteCustomSource = ac;
         }
-        catch { }
+        catch
+        {
+            // A failed query still leaves the blank item and the employee's stored values to
+            // select, so the dialog opens and Save keeps them.
+            foreach (var (cbo, value) in new[] { (cboDepartment, _existing?.Department), (cboDesignation, _existing?.Designation) })
+            {
+                if (!cbo.Items.Contains("")) cbo.Items.Add("");
+                if (!string.IsNullOrEmpty(value) && !cbo.Items.Contains(value)) cbo.Items.Add(value);
+            }
+        }
     }
 
     private void PopulateFields()

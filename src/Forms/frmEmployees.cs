@@ -773,9 +773,12 @@ namespace AttendanceManager.Forms
             bool inQuotes = false;
             var current = new System.Text.StringBuilder();
 
-            foreach (char c in line)
+            for (int i = 0; i < line.Length; i++)
             {
-                // Each quote character toggles quoted mode and is not copied into the field.
+                char c = line[i];
+                // Inside quotes a doubled quote is one quote character, as Q writes it; any other
+                // quote character toggles quoted mode and is not copied into the field.
+                if (c == '"' && inQuotes && i + 1 < line.Length && line[i + 1] == '"') { current.Append(c); i++; continue; }
                 if (c == '"') { inQuotes = !inQuotes; continue; }
                 if (c == ',' && !inQuotes) { result.Add(current.ToString()); current.Clear(); continue; }
                 current.Append(c);
@@ -813,8 +816,15 @@ namespace AttendanceManager.Forms
                     $"{Q(emp.ValidityEnd)},{emp.IsActive}");
             }
 
-            // WriteAllText replaces any existing file at that path with the new UTF-8 content.
-            File.WriteAllText(sfd.FileName, sb.ToString(), System.Text.Encoding.UTF8);
+            // WriteAllText replaces any existing file at that path with the new UTF-8 content; a
+            // file that cannot be written is reported instead.
+            try { File.WriteAllText(sfd.FileName, sb.ToString(), System.Text.Encoding.UTF8); }
+            catch (Exception ex)
+            {
+                MessageBox.Show($"Failed to write CSV file:\n{ex.Message}", "Export Error",
+                    MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return;
+            }
             _main.SetStatus($"Exported {_employees.Count} employees to {Path.GetFileName(sfd.FileName)}");
             MessageBox.Show($"Exported {_employees.Count} employees successfully.", "Export Done",
                 MessageBoxButtons.OK, MessageBoxIcon.Information);

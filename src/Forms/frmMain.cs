@@ -538,11 +538,13 @@ namespace AttendanceManager.Forms
 
         /// <summary>
         /// Only one view is hosted at a time: the previous one is removed from the content area
-        /// before the new one is docked to fill it.
+        /// and disposed before the new one is docked to fill it.
         /// </summary>
         public void ShowPanel(Control panel)
         {
+            var previous = panelContent.Controls.Cast<Control>().ToList();
             panelContent.Controls.Clear();
+            previous.ForEach(c => c.Dispose());
             panel.Dock = DockStyle.Fill;
             panelContent.Controls.Add(panel);
         }

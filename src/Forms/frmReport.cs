@@ -741,18 +741,15 @@ namespace AttendanceManager.Forms
         )
         {
             // Only the date part is used, so the time of day in the picker never affects which
-            // punches count.
+            // punches count. The next day is read too, for the end of an overnight shift.
             DateTime rptDate = dtpDailyDate.Value.Date;
-            var allLogs = DbManager.GetAttendanceLogs(rptDate, rptDate, "");
+            var allLogs = DbManager.GetAttendanceLogs(rptDate, rptDate.AddDays(1), "");
 
             var recordsMap = new Dictionary<string, List<DateTime>>(
                 StringComparer.OrdinalIgnoreCase
             );
             foreach (var rec in allLogs)
             {
-                // Any returned punch that falls outside the report day is dropped before grouping.
-                if (rec.PunchDateTime.Date != rptDate)
-                    continue;
                 // Punches are grouped by employee code, ignoring case, to match lookups by
                 // emp.EmpCode below.
                 if (!recordsMap.ContainsKey(rec.EmpCode))
@@ -807,9 +804,11 @@ namespace AttendanceManager.Forms
                     }
                 }
 
-                // With no punches the day is a weekly off or an absence; only these two cases add
-                // to offCount and absentCount.
-                if (!recordsMap.TryGetValue(emp.EmpCode, out var empLogs) || empLogs.Count == 0)
+                // Only punches that ShiftDay gives the report day count. With none the day is a
+                // weekly off or an absence; only these two cases add to offCount and absentCount.
+                recordsMap.TryGetValue(emp.EmpCode, out var empLogs);
+                empLogs = empLogs?.FindAll(t => ShiftDay(t, shift) == rptDate);
+                if (empLogs == null || empLogs.Count == 0)
                 {
                     string remark = isOff ? "Weekly Off" : "Absent";
                     if (isOff)
@@ -938,6 +937,24 @@ namespace AttendanceManager.Forms
                 $"  Employees: {employees.Count}   |   Present: {presentCount}   |   Absent: {absentCount}   |   Late: {lateCount}   |   Weekly Off: {offCount}";
         }
 
+        /// <summary>
+        /// The day a punch counts for. A shift that ends before it starts runs overnight, and its
+        /// day takes punches from halfway through the off hours before its start to halfway
+        /// through those after its end: for 22:00–06:00, from 14:00 to 14:00 the next day, so a
+        /// 06:02 punch-out counts for the day before. Other shifts, or none, keep the punch's date.
+        /// </summary>
+        private static DateTime ShiftDay(DateTime punch, Shift shift)
+        {
+            if (
+                shift != null
+                && DateTime.TryParseExact(shift.StartTime, "HH:mm", null, DateTimeStyles.None, out var st)
+                && DateTime.TryParseExact(shift.EndTime, "HH:mm", null, DateTimeStyles.None, out var et)
+                && et < st
+            )
+                return punch.AddMinutes(-(st.TimeOfDay + et.TimeOfDay).TotalMinutes / 2).Date;
+            return punch.Date;
+        }
+
         /// <summary>Formats a duration in whole minutes as "14m" / "2h" / "2h 14m".</summary>
         private static string FmtDuration(int totalMinutes)
         {
@@ -970,26 +987,32 @@ namespace AttendanceManager.Forms
             int daysInMonth = DateTime.DaysInMonth(targetYear, targetMonth);
 
             DateTime startDate = new DateTime(targetYear, targetMonth, 1);
-            // endDate is midnight of the last day, so the filter below compares the punch's date
-            // part to keep that whole last day.
+            // endDate is midnight of the last day, so the filter below compares the punch's day
+            // to keep that whole last day.
             DateTime endDate = new DateTime(targetYear, targetMonth, daysInMonth);
 
-            var allLogs = DbManager.GetAttendanceLogs(startDate, endDate, "");
+            // The day after the month is read too, for the end of an overnight shift.
+            var allLogs = DbManager.GetAttendanceLogs(startDate, endDate.AddDays(1), "");
+
+            // Each code's shift decides which day its punches count for (see ShiftDay).
+            var shiftOf = new Dictionary<string, Shift>(StringComparer.OrdinalIgnoreCase);
+            foreach (var emp in employees)
+                shiftOf[emp.EmpCode] = shiftsMap.TryGetValue(emp.ShiftCode ?? "", out var s) ? s : null;
 
             var recordsMap = new Dictionary<string, Dictionary<int, List<DateTime>>>(
                 StringComparer.OrdinalIgnoreCase
             );
             foreach (var rec in allLogs)
             {
-                // The lower bound compares the full timestamp with midnight of day 1; the upper
-                // bound compares dates. Together they keep every punch from the first to the last
-                // day of the month.
-                if (rec.PunchDateTime < startDate || rec.PunchDateTime.Date > endDate)
+                // Every punch whose day, from ShiftDay, falls from the first to the last day of
+                // the month is kept.
+                DateTime punchDay = ShiftDay(rec.PunchDateTime, shiftOf.GetValueOrDefault(rec.EmpCode));
+                if (punchDay < startDate || punchDay > endDate)
                     continue;
                 string code = rec.EmpCode;
                 // Punches are keyed by day of month, which is safe because all kept punches fall
                 // in one month.
-                int day = rec.PunchDateTime.Day;
+                int day = punchDay.Day;
 
                 if (!recordsMap.ContainsKey(code))
                     recordsMap[code] = new Dictionary<int, List<DateTime>>();

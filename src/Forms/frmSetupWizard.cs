@@ -267,7 +267,10 @@ namespace AttendanceManager.Forms
             var foot = new Panel { Dock = DockStyle.Bottom, Height = 62,
                                     BackColor = Color.White };
             foot.Paint += (s, e) =>
-                e.Graphics.DrawLine(new Pen(Border), 0, 0, foot.Width, 0);
+            {
+                using var pen = new Pen(Border);
+                e.Graphics.DrawLine(pen, 0, 0, foot.Width, 0);
+            };
 
             var lblHint = L("Please fill the form to Sign up",
                 new Font("Segoe UI", 9f), TextMuted, ContentAlignment.MiddleLeft);

@@ -81,13 +81,15 @@ namespace AttendanceManager.Tests
             Assert.Equal(("Front", "TCP", "127.0.0.1", 5005, 1), (d.DeviceName, d.ConnectionType, d.IPAddress, d.Port, d.MachineNumber));
             Assert.Equal("127.0.0.1", Grid.Rows[0].Cells["IPAddress"].Value);
 
-            // Edit keeps its own IP (no duplicate of itself) and changes the object it was given.
+            // Edit keeps its own IP (no duplicate of itself) and changes the object it was given;
+            // a port that is not a number keeps the default.
             var edit = new DeviceDialog(d);
+            Reflect.Get<TextBox>(edit, "txtPort").Text = "abc";
             Save(edit, "Front Door", "127.0.0.1", "7");
             Assert.Same(d, edit.Device);
             DbManager.SaveDevice(edit.Device);
             Reflect.Call(view, "LoadDevices");
-            Assert.Equal(("Front Door", 7), (DbManager.GetDevices().Single().DeviceName, DbManager.GetDevices().Single().MachineNumber));
+            Assert.Equal(("Front Door", 7, 5005), (DbManager.GetDevices().Single().DeviceName, DbManager.GetDevices().Single().MachineNumber, DbManager.GetDevices().Single().Port));
             Assert.Equal("Front Door", Grid.Rows[0].Cells["DeviceName"].Value);
 
             // Delete, as BtnDelete_Click does after Yes.
@@ -123,6 +125,13 @@ namespace AttendanceManager.Tests
             var emps = DbManager.GetEmployees().ToDictionary(e => e.EmpCode);
             Assert.Equal(("999", ""), (emps["E1"].CardNo, emps["E1"].Password ?? ""));
             Assert.Equal("1234", emps["2"].Password);
+
+            // A pull whose user read fails is reported and leaves the snapshot as it was.
+            SBXPCDLL.Disconnect(1);
+            var task = (Task)Reflect.Call(view, "AutoPullEmployeesAsync", DbManager.GetDevices().Single());
+            while (!task.IsCompleted) { Application.DoEvents(); Thread.Sleep(10); }
+            Assert.Equal("'Front': auto-pull failed — could not read the user list: the device did not respond to the read command", Status.Trim());
+            Assert.Equal(2, DbManager.GetDeviceSnapshotEmployees("S1").Count);
 
             var store = Path.Combine(DbManager.AppDataDir, "fp_store", "S1");
             var template = File.ReadAllBytes(Path.Combine(store, "1_fp0.dat"));

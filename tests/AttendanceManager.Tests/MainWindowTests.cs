@@ -114,8 +114,10 @@ namespace AttendanceManager.Tests
                 ("btnEmployees", typeof(frmEmployees)), ("btnAttendance", typeof(frmAttendance)),
                 ("btnReport", typeof(frmReport)), ("btnDevices", typeof(frmDevices)) })
             {
+                var previous = content.Controls.Cast<Control>().Single();
                 Reflect.Call(Reflect.Get<Button>(main, button), "OnClick", EventArgs.Empty);
                 Assert.IsType(view, content.Controls.Cast<Control>().Single());
+                Assert.True(previous.IsDisposed);
             }
             Assert.StartsWith("Employees: 1", Reflect.Get<Label>(main, "lblCounts").Text);
         }

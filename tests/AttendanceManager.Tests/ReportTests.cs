@@ -71,7 +71,9 @@ namespace AttendanceManager.Tests
             Emp("3", "Cy", "NGT", "None", "None");
             Emp("4", "Dee", "GEN", "Sunday");
             Emp("5", "Eve", "GEN");
+            Emp("6", "Fay", "NGT", "Monday");
             // Sunday 13 December 2026.
+            Punch("6", "2026-12-13 06:02:00", "2026-12-13 22:25:00", "2026-12-14 06:05:00");
             Punch("1", "2026-12-13 09:10:00", "2026-12-13 17:00:00");
             Punch("2", "2026-12-13 09:25:30", "2026-12-12 09:00:00");
             Punch("4", "2026-12-13 12:00:00", "2026-12-13 08:00:00");
@@ -87,8 +89,11 @@ namespace AttendanceManager.Tests
                 "3,Cy,NGT,8h,—,—,—,—,Weekly Off",
                 "4,Dee,GEN,9h,08:00:00,12:00:00,—,4h,Present (Off-Day)",
                 "5,Eve,GEN,9h,—,—,—,—,Absent",
+                // The night shift's day runs into the next morning; the morning's punch-out ends
+                // the night before.
+                "6,Fay,NGT,8h,22:25:00,06:05:00,25m,7h 40m,Late",
             }, Rows());
-            Assert.EndsWith("Present: 3   |   Absent: 1   |   Late: 1   |   Weekly Off: 1", Get<Label>("lblSummary").Text);
+            Assert.EndsWith("Present: 4   |   Absent: 1   |   Late: 2   |   Weekly Off: 1", Get<Label>("lblSummary").Text);
         }
 
         [Fact]
@@ -96,11 +101,15 @@ namespace AttendanceManager.Tests
         {
             Emp("1", "Ann", "GEN");
             Emp("2", "Bob", "");
+            Emp("3", "Cy", "NGT");
             // February 2026 has 28 days and four Fridays (6, 13, 20, 27).
             Punch("1", "2026-01-31 23:59:59", "2026-03-01 00:00:00",
                 "2026-02-02 09:00:00", "2026-02-02 17:30:00",
                 "2026-02-03 17:00:00", "2026-02-03 09:15:40",
                 "2026-02-06 08:50:00");
+            // Night shifts: the 1st's early punch ends January 31, and March 1's ends February 28.
+            Punch("3", "2026-02-01 05:50:00", "2026-02-02 22:20:00", "2026-02-03 06:00:00",
+                "2026-02-27 21:55:00", "2026-02-28 06:05:00", "2026-02-28 22:00:00", "2026-03-01 06:00:00");
             Get<ComboBox>("cboReportType").SelectedIndex = 1;
             Get<ComboBox>("cboMonth").SelectedIndex = 1;
             Get<NumericUpDown>("numYear").Value = 2026;
@@ -112,6 +121,8 @@ namespace AttendanceManager.Tests
                 "1,Ann,GEN,28,3,22,1,3,15,16h 14m",
                 // No shift: only the employee's own Friday off applies, and nobody is late.
                 "2,Bob,,28,0,24,0,4,0,0h 0m",
+                // Fridays (own) and Saturdays (shift's) off; Friday 27 and Saturday 28 worked.
+                "3,Cy,NGT,28,3,19,1,6,20,23h 50m",
             }, Rows());
         }
     }
