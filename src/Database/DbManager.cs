@@ -176,22 +176,22 @@ namespace AttendanceManager.Database
                     ON AttendanceLogs (EmpCode, PunchDateTime, DeviceMachineNumber)";
             dedupCmd.ExecuteNonQuery();
 
-            var initCmd1 = conn.CreateCommand();
+            var seedLookupsCmd = conn.CreateCommand();
             // Seeds the lookup tables from names employees already use; the UNIQUE name columns
             // plus OR IGNORE skip names already present. Because this runs on every start, a
             // department or designation removed through DeleteDepartment or DeleteDesignation
             // comes back at the next launch while any employee still carries it.
-            initCmd1.CommandText = @"
+            seedLookupsCmd.CommandText = @"
                     INSERT OR IGNORE INTO Departments (DeptName) SELECT DISTINCT Department FROM Employees WHERE Department IS NOT NULL AND Department != '';
                     INSERT OR IGNORE INTO Designations (DesigName) SELECT DISTINCT Designation FROM Employees WHERE Designation IS NOT NULL AND Designation != '';";
-            initCmd1.ExecuteNonQuery();
+            seedLookupsCmd.ExecuteNonQuery();
 
             // Migrate existing DB — add missing columns
             var colCmd = conn.CreateCommand();
             // CREATE TABLE IF NOT EXISTS cannot add columns, so the live column list is read here.
             // The set ignores case, matching how SQLite treats column names.
             colCmd.CommandText = "PRAGMA table_info(Employees)";
-            var existingCols = new System.Collections.Generic.HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            var existingCols = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             using (var r = colCmd.ExecuteReader())
             {
                 while (r.Read())
@@ -233,7 +233,7 @@ namespace AttendanceManager.Database
             // Migrate DeviceEmployees — ensure new schema (drop old table if it lacks SerialNumber)
             var devEmpColCmd = conn.CreateCommand();
             devEmpColCmd.CommandText = "PRAGMA table_info(DeviceEmployees)";
-            var devEmpCols = new System.Collections.Generic.HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            var devEmpCols = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             // Same column probe as for Employees, used only to detect whether the snapshot table
             // has the serial-keyed layout.
             using (var r = devEmpColCmd.ExecuteReader()) { while (r.Read()) devEmpCols.Add(r["name"].ToString()); }
@@ -264,7 +264,7 @@ namespace AttendanceManager.Database
             {
                 // Rereads the columns after a possible rebuild, so a freshly recreated table,
                 // which already has CardNo and Password, is not altered again.
-                var devEmpMigCols = new System.Collections.Generic.HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                var devEmpMigCols = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 var devEmpColCheck = conn.CreateCommand();
                 devEmpColCheck.CommandText = "PRAGMA table_info(DeviceEmployees)";
                 using (var r = devEmpColCheck.ExecuteReader()) { while (r.Read()) devEmpMigCols.Add(r["name"].ToString()); }
@@ -922,20 +922,20 @@ namespace AttendanceManager.Database
             using var r = cmd.ExecuteReader();
             while (r.Read())
             {
-                var empCode = r["BiometricId"].ToString();
+                var biometricId = r["BiometricId"].ToString();
                 var types   = r["CredTypes"].ToString();
                 var priv    = r["Privilege"] != System.DBNull.Value ? Convert.ToInt32(r["Privilege"]) : 0;
-                if (!result.ContainsKey(empCode))
-                    result[empCode] = (new HashSet<string>(StringComparer.OrdinalIgnoreCase), 0);
+                if (!result.ContainsKey(biometricId))
+                    result[biometricId] = (new HashSet<string>(StringComparer.OrdinalIgnoreCase), 0);
                 // The tuple is a value copy, so the raised privilege must be written back into the
                 // dictionary. The HashSet inside is a shared reference, so the types added below
                 // show up even before that write.
-                var entry = result[empCode];
+                var entry = result[biometricId];
                 foreach (var t in types.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
                     entry.Types.Add(t.Trim());
                 // Higher priv number = higher permission
                 if (priv > entry.Priv) entry = (entry.Types, priv);
-                result[empCode] = entry;
+                result[biometricId] = entry;
             }
             // This array fixes both which types appear in the output and their order; a type
             // missing from it is never shown.
@@ -1211,7 +1211,7 @@ namespace AttendanceManager.Database
             using var r = cmd.ExecuteReader();
             while (r.Read())
             {
-                list.Add(new AttendanceManager.Models.DeviceEmployee
+                list.Add(new DeviceEmployee
                 {
                     Id = r.GetInt32(0),
                     DeviceId = 0,
@@ -1259,12 +1259,12 @@ namespace AttendanceManager.Database
                     // equal gives Synced; any difference gives Mismatch. Example: names "Ana
                     // " and "ana" still match, but a card number differing by one digit marks the
                     // pair Mismatch.
-                    bool nm = string.Equals((se.EmployeeName ?? "").Trim(), (dev.EmployeeName ?? "").Trim(), StringComparison.OrdinalIgnoreCase);
-                    bool cd = string.Equals((se.CardNo ?? "").Trim(), (dev.CardNo ?? "").Trim(), StringComparison.OrdinalIgnoreCase);
-                    bool pw = string.Equals((se.Password ?? "").Trim(), (dev.Password ?? "").Trim(), StringComparison.OrdinalIgnoreCase);
+                    bool nameMatches = string.Equals((se.EmployeeName ?? "").Trim(), (dev.EmployeeName ?? "").Trim(), StringComparison.OrdinalIgnoreCase);
+                    bool cardMatches = string.Equals((se.CardNo ?? "").Trim(), (dev.CardNo ?? "").Trim(), StringComparison.OrdinalIgnoreCase);
+                    bool passwordMatches = string.Equals((se.Password ?? "").Trim(), (dev.Password ?? "").Trim(), StringComparison.OrdinalIgnoreCase);
                     result.Add(new SyncRecord
                     {
-                        State = nm && cd && pw ? SyncState.Synced : SyncState.Mismatch,
+                        State = nameMatches && cardMatches && passwordMatches ? SyncState.Synced : SyncState.Mismatch,
                         BiometricId = id,
                         SoftwareEmployee = se,
                         DeviceEmployee = dev
@@ -1302,8 +1302,8 @@ namespace AttendanceManager.Database
             var enrolledAll = GetAllEnrolledDeviceNames();
             foreach (var r in result)
             {
-                if (!string.IsNullOrEmpty(r.BiometricId) && enrolledAll.TryGetValue(r.BiometricId, out var devList) && !string.IsNullOrEmpty(devList))
-                    r.EnrolledOnDevices = devList;
+                if (!string.IsNullOrEmpty(r.BiometricId) && enrolledAll.TryGetValue(r.BiometricId, out var deviceNames) && !string.IsNullOrEmpty(deviceNames))
+                    r.EnrolledOnDevices = deviceNames;
                 else
                     r.EnrolledOnDevices = "—";
             }
