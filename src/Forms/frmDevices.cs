@@ -26,7 +26,7 @@ namespace AttendanceManager.Forms
         // Track devices currently being connected (async)
         private static HashSet<int> _connectingDevices = new();
 
-        // Phase G - Step 5: auto-pull employees (+ credentials) after connecting
+        // Devices whose auto-pull of employees (+ credentials) after connecting is running
         private static HashSet<int> _autoPullingDevices = new(); // re-entrancy guard per device
         /// <summary>
         /// Passed as the last argument of ConnectTcpip for TCP devices; nothing in this class
@@ -86,7 +86,7 @@ namespace AttendanceManager.Forms
         {
             // DPI factor for the fixed pixel sizes below; at 150% scaling it is 1.5, so the
             // 45-pixel Sl. No. column becomes 67 pixels after the int cast.
-            float _f = UiKit.DpiScale(this);
+            float dpi = UiKit.DpiScale(this);
             BackColor = Theme.FormBackground;
 
             // Header strip
@@ -163,7 +163,7 @@ namespace AttendanceManager.Forms
                 GridColor = Color.FromArgb(0xF0, 0xED, 0xF8),
                 EnableHeadersVisualStyles = false
             };
-            UiKit.ScaleGridChrome(grid, _f, 34, 40);
+            UiKit.ScaleGridChrome(grid, dpi, 34, 40);
 
             // Grid columns
             grid.Columns.Add("SlNo", "Sl. No.");
@@ -178,20 +178,20 @@ namespace AttendanceManager.Forms
             foreach (DataGridViewColumn col in grid.Columns)
                 col.AutoSizeMode = DataGridViewAutoSizeColumnMode.None;
             // Fixed widths for compact columns; Device Name + IP Address share remaining space.
-            grid.Columns["SlNo"].Width = (int)(45 * _f);
-            grid.Columns["MachineNumber"].Width = (int)(75 * _f);
-            grid.Columns["ConnectionType"].Width = (int)(72 * _f);
-            grid.Columns["Port"].Width = (int)(58 * _f);
-            grid.Columns["Status"].Width = (int)(110 * _f);
+            grid.Columns["SlNo"].Width = (int)(45 * dpi);
+            grid.Columns["MachineNumber"].Width = (int)(75 * dpi);
+            grid.Columns["ConnectionType"].Width = (int)(72 * dpi);
+            grid.Columns["Port"].Width = (int)(58 * dpi);
+            grid.Columns["Status"].Width = (int)(110 * dpi);
             // The two Fill columns split the width left by the fixed columns 60:40; with 500 spare
             // pixels DeviceName gets about 300 and IPAddress 200, and neither shrinks below its
             // scaled minimum.
             grid.Columns["DeviceName"].AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill;
             grid.Columns["DeviceName"].FillWeight = 60;
-            grid.Columns["DeviceName"].MinimumWidth = (int)(140 * _f);
+            grid.Columns["DeviceName"].MinimumWidth = (int)(140 * dpi);
             grid.Columns["IPAddress"].AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill;
             grid.Columns["IPAddress"].FillWeight = 40;
-            grid.Columns["IPAddress"].MinimumWidth = (int)(120 * _f);
+            grid.Columns["IPAddress"].MinimumWidth = (int)(120 * dpi);
 
             // Every row shows the same "Details" caption because UseColumnTextForButtonValue
             // ignores the cell value; whether a click acts is decided in Grid_CellClick.
@@ -202,7 +202,7 @@ namespace AttendanceManager.Forms
                 Text = "Details",
                 UseColumnTextForButtonValue = true,
                 AutoSizeMode = DataGridViewAutoSizeColumnMode.None,
-                Width = (int)(72 * _f),
+                Width = (int)(72 * dpi),
                 FlatStyle = FlatStyle.Flat
             };
             btnCol.DefaultCellStyle.Alignment = DataGridViewContentAlignment.MiddleCenter;
@@ -724,8 +724,8 @@ namespace AttendanceManager.Forms
                     }
                     else
                     {
-                        cell.Style.BackColor = Color.FromArgb(205, 205, 210);
-                        cell.Style.ForeColor = Color.FromArgb(150, 150, 155);
+                        cell.Style.BackColor = Theme.ButtonDisabled;
+                        cell.Style.ForeColor = Theme.TextDisabled;
                     }
                     break;
                 }
@@ -854,7 +854,7 @@ namespace AttendanceManager.Forms
                 UpdateGridRowStatus(d.Id, "Connected", Theme.TintConnected);
                 UpdateGridRowDetailsButton(d.Id, true);
 
-                // Phase G - Step 5: pull users + FP templates in the background so the
+                // Pull users + FP templates in the background so the
                 // device's employees land in SQLite without a manual "Pull All" click.
                 _ = AutoPullEmployeesAsync(d);
 
@@ -981,7 +981,7 @@ namespace AttendanceManager.Forms
                 // Phase one reads the user list on a worker thread and returns four collections.
                 // They hold the distinct users in read order, the fingerprint slots and credential
                 // type names per enroll number, and the highest privilege seen.
-                var result = await Task.Run(() =>
+                var (users, fpSlots, credTypes, privileges) = await Task.Run(() =>
                 {
                     var users = new List<(int EnrollNum, string Name, bool Enabled)>();
                     var seenEnroll = new HashSet<int>();
@@ -1056,11 +1056,6 @@ namespace AttendanceManager.Forms
 
                     return (users, fpSlots, credTypes, privileges);
                 });
-
-                var users = result.Item1;
-                var fpSlots = result.Item2;
-                var credTypes = result.Item3;
-                var privileges = result.Item4;
 
                 // The snapshot key is the serial cached at connect when there is one (not the "—"
                 // placeholder of an unread serial), otherwise the machine number as text.
@@ -1154,7 +1149,7 @@ namespace AttendanceManager.Forms
                 {
                     _main.SetStatus($"'{d.DeviceName}': pulling credential values and FP templates...");
 
-                    var credProgress = await Task.Run(() =>
+                    var (fpCount, credFailed, cardCount, pwCount) = await Task.Run(() =>
                     {
                         int savedCount = 0, failCount = 0;
                         int cardFilled = 0, pwFilled = 0;
@@ -1236,10 +1231,10 @@ namespace AttendanceManager.Forms
                             {
                                 // Templates are read in enroll-number order and, within a user, in
                                 // slot order, with one pinned buffer per slot.
-                                foreach (var enrollKey in fpSlots.OrderBy(x => x.Key))
+                                foreach (var userSlots in fpSlots.OrderBy(x => x.Key))
                                 {
-                                    int eNum = enrollKey.Key;
-                                    foreach (int fpNo in enrollKey.Value.OrderBy(x => x))
+                                    int enrollNum = userSlots.Key;
+                                    foreach (int fpNo in userSlots.Value.OrderBy(x => x))
                                     {
                                         // The buffer is pinned with GCHandle so the garbage
                                         // collector cannot move it while native code writes
@@ -1251,7 +1246,7 @@ namespace AttendanceManager.Forms
                                         {
                                             // Only a throw counts as a failure; a false return is
                                             // neither saved nor counted.
-                                            if (sbxpc.SBXPCDLL.GetEnrollData1(d.MachineNumber, eNum, fpNo,
+                                            if (sbxpc.SBXPCDLL.GetEnrollData1(d.MachineNumber, enrollNum, fpNo,
                                                     out int tpLen, handle.AddrOfPinnedObject(), out _))
                                             {
                                                 // An all-zero buffer counts as no template and
@@ -1261,7 +1256,7 @@ namespace AttendanceManager.Forms
                                                 {
                                                     // Named by enroll number and slot, so slot 3 of user
                                                     // 7 becomes 7_fp3.dat.
-                                                    string fileName = $"{eNum}_fp{fpNo}.dat";
+                                                    string fileName = $"{enrollNum}_fp{fpNo}.dat";
                                                     string filePath = Path.Combine(devStore, fileName);
                                                     using var fs = File.Create(filePath);
                                                     using var writer = new BinaryWriter(fs);
@@ -1300,8 +1295,6 @@ namespace AttendanceManager.Forms
                         return (savedCount, failCount, cardFilled, pwFilled);
                     });
 
-                    int fpCount = credProgress.Item1, credFailed = credProgress.Item2;
-                    int cardCount = credProgress.Item3, pwCount = credProgress.Item4;
                     var parts = new List<string>();
                     // Card and password counts appear only when non-zero; 12 users, 5 templates
                     // with no failures and 2 filled cards give "'Front Door': 12 employee(s)
