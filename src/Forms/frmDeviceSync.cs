@@ -210,8 +210,8 @@ public class frmDeviceSync : Form
             DefaultCellStyle = new()
             {
                 // Set here as Mono, unlike .NET, does not fill a replaced style's blanks from the grid.
-                Font = new("Segoe UI", 9f), ForeColor = Color.FromArgb(33, 37, 41),
-                SelectionForeColor = Color.FromArgb(33, 37, 41),
+                Font = new("Segoe UI", 9f), ForeColor = Theme.TextPrimary,
+                SelectionForeColor = Theme.TextPrimary,
             },
         };
         UiKit.ScaleGridChrome(grid, dpi, 34, 28);
@@ -762,7 +762,7 @@ public class frmDeviceSync : Form
         // Credential info is looked up by biometric ID, or by employee code when that is empty.
         // Example: a key with Item2 equal to 3 gives credCode 3, and a missing key gives 0.
         string credKey = !string.IsNullOrEmpty(emp.BiometricId) ? emp.BiometricId : emp.EmpCode;
-        int credCode  = credInfo.TryGetValue(credKey, out var cred) ? cred.Item2 : 0;
+        int credCode  = credInfo.TryGetValue(credKey, out var cred) ? cred.Privilege : 0;
 
         // Disable device for exclusive access during the upload
         SBXPCDLL.EnableDevice(machNo, 0);
@@ -887,7 +887,7 @@ public class frmDeviceSync : Form
             {
                 var emp = rec.SoftwareEmployee!;
                 string credKey = !string.IsNullOrEmpty(emp.BiometricId) ? emp.BiometricId : emp.EmpCode;
-                int credCode  = credInfo.TryGetValue(credKey, out var cred) ? cred.Item2 : 0;
+                int credCode  = credInfo.TryGetValue(credKey, out var cred) ? cred.Privilege : 0;
                 if (frmEmployees.PushOneEmployee(machNo, emp.EnrollNumber, emp, fpDir, out string err, credCode))
                 {
                     ok++;

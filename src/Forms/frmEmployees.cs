@@ -86,7 +86,7 @@ namespace AttendanceManager.Forms
             // MakeStatPill returns the pill and its number label. Only the labels are kept, as
             // fields, so RefreshSummary can update them later.
             var (totalPill,  lblTotal)    = UiKit.MakeStatPill("Total",    Color.FromArgb(122, 110, 146), S);
-            var (activePill, lblActive)   = UiKit.MakeStatPill("Active",   Color.FromArgb(22, 163, 74), S);
+            var (activePill, lblActive)   = UiKit.MakeStatPill("Active",   Theme.BadgeActive, S);
             var (inactPill,  lblInactive) = UiKit.MakeStatPill("Inactive", Color.FromArgb(108, 117, 125), S);
             _lblStatTotal    = lblTotal;
             _lblStatActive   = lblActive;
@@ -100,7 +100,7 @@ namespace AttendanceManager.Forms
             btnImportCsv      = MakeButton("↑  Import CSV", Theme.SuccessDark);
             btnExportCsv      = MakeButton("↓  Export CSV", Theme.SuccessDark);
             btnAddNew         = MakeButton("＋  Add New",    Theme.ButtonPrimary);
-            btnDelete         = MakeGhostButton("✕  Delete", Color.FromArgb(220, 53, 69));
+            btnDelete         = MakeGhostButton("✕  Delete", Theme.Danger);
             btnPushToDevice   = MakeButton("⬆  Push to Device",      Theme.ButtonPrimary);
             btnPullFromDevice = MakeGhostButton("⬇  Pull from Device", Theme.ButtonPrimary);
             btnDeviceSync     = MakeGhostButton("↻  Device Sync",      Theme.ButtonPrimary);
@@ -265,7 +265,7 @@ namespace AttendanceManager.Forms
                 // bx is 105.
                 int bw = 11, bx = btnDeviceSync.Width - bw - 4, by = 4;
                 g.FillEllipse(Brushes.White, bx - 1, by - 1, bw + 2, bw + 2);
-                using (var brush = new SolidBrush(Color.FromArgb(220, 53, 69)))
+                using (var brush = new SolidBrush(Theme.Danger))
                     g.FillEllipse(brush, bx, by, bw, bw);
             };
 
@@ -314,7 +314,7 @@ namespace AttendanceManager.Forms
             float x     = e.CellBounds.X + 8f;
             float maxX  = e.CellBounds.Right - 4f;
             float chipH = 18f;
-            float cy2   = e.CellBounds.Y + (e.CellBounds.Height - chipH) / 2f;
+            float chipY = e.CellBounds.Y + (e.CellBounds.Height - chipH) / 2f;
 
             foreach (var dev in raw.Split(','))
             {
@@ -329,10 +329,10 @@ namespace AttendanceManager.Forms
                 if (x + chipW > maxX) break;  // no room for more chips in this cell
 
                 // A radius of 9 is half the 18px height, so each chip's ends are full semicircles.
-                using var path = ChipPath(x, cy2, chipW, chipH, 9f);
+                using var path = ChipPath(x, chipY, chipW, chipH, 9f);
                 g.FillPath(chipBrush, path);
                 TextRenderer.DrawText(g, name, chipFont,
-                    new Rectangle((int)x, (int)cy2, (int)chipW, (int)chipH),
+                    new Rectangle((int)x, (int)chipY, (int)chipW, (int)chipH),
                     chipFg,
                     TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter | TextFormatFlags.HorizontalCenter);
                 x += chipW + 5f;
@@ -426,7 +426,7 @@ namespace AttendanceManager.Forms
         /// <summary>
         /// Maps device privilege codes to labels. 0 and any value not listed show as User.
         /// </summary>
-        private static string PrivLabel(int t) => t switch { 1=>"Admin", 2=>"Enroll Mgr", 3=>"Setup Mgr", _=>"User" };
+        private static string PrivLabel(int privilege) => privilege switch { 1=>"Admin", 2=>"Enroll Mgr", 3=>"Setup Mgr", _=>"User" };
 
         /// <summary>
         /// Rebuilds the grid from DbManager.GetEmployees(filter) and overlays two snapshot lookups
@@ -445,7 +445,7 @@ namespace AttendanceManager.Forms
             try { allDeviceNames = DbManager.GetAllEmployeeDeviceNamesSnapshot(); } catch { }
 
             // Credentials + privilege from the local snapshot
-            Dictionary<string, (string cd, int p)> credMap = new(StringComparer.OrdinalIgnoreCase);
+            Dictionary<string, (string CredTypes, int Privilege)> credMap = new(StringComparer.OrdinalIgnoreCase);
             // If this read fails, credMap stays empty and every row falls back to the local Card
             // and PW values further down.
             try { credMap = DbManager.GetEmployeeCredentialInfo(); } catch { }
@@ -468,17 +468,17 @@ namespace AttendanceManager.Forms
 
                 // Snapshot-first credentials and privilege
                 string credKey = !string.IsNullOrEmpty(emp.BiometricId) ? emp.BiometricId : emp.EmpCode;
-                // A missing key leaves credInfo as the default tuple (cd null, p 0). When the
-                // first key finds no credentials, EmpCode is tried, so an employee recorded under
-                // either identity is matched.
+                // A missing key leaves credInfo as the default tuple (CredTypes null, Privilege 0).
+                // When the first key finds no credentials, EmpCode is tried, so an employee
+                // recorded under either identity is matched.
                 credMap.TryGetValue(credKey ?? "", out var credInfo);
-                if (string.IsNullOrEmpty(credInfo.cd) && !string.IsNullOrEmpty(emp.EmpCode))
+                if (string.IsNullOrEmpty(credInfo.CredTypes) && !string.IsNullOrEmpty(emp.EmpCode))
                     credMap.TryGetValue(emp.EmpCode, out credInfo);
 
-                string credDisplay = credInfo.cd ?? "";
+                string credDisplay = credInfo.CredTypes ?? "";
                 // Role is shown only when credentials exist. An employee with no credentials
                 // therefore shows a blank Role rather than User.
-                string roleDisplay = string.IsNullOrEmpty(credDisplay) ? "" : PrivLabel(credInfo.p);
+                string roleDisplay = string.IsNullOrEmpty(credDisplay) ? "" : PrivLabel(credInfo.Privilege);
 
                 // If snapshot has no credentials yet (never pulled from device), fall back to
                 // what's in our local SQLite so the UI reflects what will be pushed.
@@ -486,7 +486,7 @@ namespace AttendanceManager.Forms
                 {
                     // Example: a CardNo and a password give "Card,PW" with the role User. With
                     // neither, Credentials and Role both stay blank.
-                    var credParts = new System.Collections.Generic.List<string>();
+                    var credParts = new List<string>();
                     if (!string.IsNullOrEmpty(emp.CardNo))   credParts.Add("Card");
                     if (!string.IsNullOrEmpty(emp.Password)) credParts.Add("PW");
                     if (credParts.Count > 0)
@@ -1036,18 +1036,16 @@ namespace AttendanceManager.Forms
             bool pushAll = false;
             // A single connected device is used without asking. With several, PickDevice returns a
             // device, returns null on cancel, or sets pushAll.
-            AttendanceManager.Models.Device? dev2 = connected.Count == 1
+            AttendanceManager.Models.Device? dev = connected.Count == 1
                 ? connected[0]
                 : PickDevice(connected, "Push Employees to Device", "Push to Selected",
                              "Select a connected device to upload employees to:",
                              Color.FromArgb(23, 162, 184), out pushAll, showPushAll: true);
 
             // pushAll is checked first because the Push to All button closes the picker with
-            // Cancel, so dev2 is null in that case too.
-            if (pushAll) { BtnPushAll_Click(connected, toAdd); return; }
-            if (dev2 == null) return;
-
-            var dev = dev2;
+            // Cancel, so dev is null in that case too.
+            if (pushAll) { PushToAllDevices(connected, toAdd); return; }
+            if (dev == null) return;
 
             int machineNum = dev.MachineNumber;
 
@@ -1058,38 +1056,38 @@ namespace AttendanceManager.Forms
             if (MessageBox.Show(confirmMsg, "Push to Device", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
 
             // ── Determine destination model for fingerprint compatibility checking ──────
-            _ = sbxpc.SBXPCDLL.GetProductCode(machineNum, out string _dstModel);
+            _ = sbxpc.SBXPCDLL.GetProductCode(machineNum, out string dstModel);
             // The destination counts as P40 when its product code contains "P40" in any letter
             // case. An empty code counts as non-P40.
-            bool _dstIsP40 = (_dstModel ?? "").Contains("P40", StringComparison.OrdinalIgnoreCase);
+            bool dstIsP40 = (dstModel ?? "").Contains("P40", StringComparison.OrdinalIgnoreCase);
 
-            _ = sbxpc.SBXPCDLL.GetSerialNumber(machineNum, out string _pushSn);
-            _pushSn = (_pushSn ?? "").Trim();
+            _ = sbxpc.SBXPCDLL.GetSerialNumber(machineNum, out string deviceSerial);
+            deviceSerial = (deviceSerial ?? "").Trim();
             // When the SDK returns no serial, the machine number as text becomes the snapshot
             // serial; for example, machine 3 becomes "3".
-            if (string.IsNullOrEmpty(_pushSn)) _pushSn = machineNum.ToString();
+            if (string.IsNullOrEmpty(deviceSerial)) deviceSerial = machineNum.ToString();
 
-            string _fpRoot    = System.IO.Path.Combine(DbManager.AppDataDir, "fp_store");
-            bool   _hasAnyFp;
-            bool   _p40Conflict;
+            string fpStoreRoot = System.IO.Path.Combine(DbManager.AppDataDir, "fp_store");
+            bool   hasAnyFp;
+            bool   p40Conflict;
             // Chooses which fp_store subfolder supplies templates for this destination. Null means
             // no fingerprints are pushed.
-            string? _pushFpSrc = SelectFpSourceDir(
-                _fpRoot, _dstModel ?? "", _dstIsP40, out _hasAnyFp, out _p40Conflict);
+            string? fpSourceDir = SelectFpSourceDir(
+                fpStoreRoot, dstModel ?? "", dstIsP40, out hasAnyFp, out p40Conflict);
 
             // The notice appears only when fingerprint stores exist but none suits the
             // destination. The push still continues without fingerprints.
-            if (_hasAnyFp && _pushFpSrc == null && _p40Conflict)
+            if (hasAnyFp && fpSourceDir == null && p40Conflict)
             {
                 MessageBox.Show(
-                    _dstIsP40
+                    dstIsP40
                         ? $"No fingerprint templates from a P40 device were found in the local store.\n\n" +
                           $"Fingerprint data collected from non-P40 devices is not compatible with the P40 " +
-                          $"sensor. Employees must re-enroll fingerprints directly on the {_dstModel} device.\n\n" +
+                          $"sensor. Employees must re-enroll fingerprints directly on the {dstModel} device.\n\n" +
                           $"Name and card credentials will still be pushed."
                         : $"Fingerprint templates in the local store were captured from a P40 device.\n\n" +
                           $"P40 fingerprint data uses a proprietary sensor format exclusive to P40 hardware " +
-                          $"and cannot be transferred to {_dstModel}.\n\n" +
+                          $"and cannot be transferred to {dstModel}.\n\n" +
                           $"Name and card credentials will still be pushed. Employees must re-enroll " +
                           $"fingerprints directly on the destination device.",
                     "Fingerprint Compatibility Notice", MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -1148,11 +1146,11 @@ namespace AttendanceManager.Forms
                 return;
             }
 
-            // The progress maximum is the number of employees. The counter named skipped is the
+            // The progress maximum is the number of employees. The step counter is the
             // progress position and is incremented before each employee.
             var prog = new ProgressDialog($"Pushing to '{dev.DeviceName}'...", toAdd.Count);
             prog.Show();
-            int okCount = 0, failCount = 0, skipped = 0;
+            int okCount = 0, failCount = 0, step = 0;
             var failDetails = new System.Text.StringBuilder();
 
             // The credential map is loaded once for the loop; its privilege value is what gets
@@ -1161,8 +1159,8 @@ namespace AttendanceManager.Forms
 
             foreach (var emp in toAdd)
             {
-                skipped++;
-                prog.Update(skipped, $"Pushing: {emp.EmpCode} — {emp.EmployeeName}...");
+                step++;
+                prog.Update(step, $"Pushing: {emp.EmpCode} — {emp.EmployeeName}...");
                 Application.DoEvents();
 
                 try
@@ -1170,11 +1168,11 @@ namespace AttendanceManager.Forms
                     int enrollNum = emp.EnrollNumber;
                     string credKey = !string.IsNullOrEmpty(emp.BiometricId) ? emp.BiometricId : emp.EmpCode;
                     // A missing key leaves the default tuple, so privilege becomes 0 (User).
-                    pushCreds.TryGetValue(credKey, out var knownPrivilege);
-                    int privilege = knownPrivilege.Item2;
+                    pushCreds.TryGetValue(credKey, out var credInfo);
+                    int privilege = credInfo.Privilege;
                     // PushOneEmployee expects a device that is already disabled. It returns false,
                     // with pushErr filled, when no credential could be written.
-                    if (PushOneEmployee(machineNum, enrollNum, emp, _pushFpSrc, out string pushErr, privilege))
+                    if (PushOneEmployee(machineNum, enrollNum, emp, fpSourceDir, out string pushErr, privilege))
                     {
                         okCount++;
                         // Access is granted only on success, so a failed employee keeps its
@@ -1190,22 +1188,22 @@ namespace AttendanceManager.Forms
                         // however many slot files exist.
                         if (!string.IsNullOrWhiteSpace(emp.CardNo))   pushedCreds.Add("Card");
                         if (!string.IsNullOrWhiteSpace(emp.Password))  pushedCreds.Add("PW");
-                        if (_pushFpSrc != null)
+                        if (fpSourceDir != null)
                         {
                             for (int fi = 0; fi <= 9; fi++)
                             {
                                 if (System.IO.File.Exists(
-                                    System.IO.Path.Combine(_pushFpSrc, $"{enrollNum}_fp{fi}.dat")))
+                                    System.IO.Path.Combine(fpSourceDir, $"{enrollNum}_fp{fi}.dat")))
                                 { pushedCreds.Add("FP"); break; }
                             }
                         }
 
                         // Record serial→deviceName mapping while we have both handy.
-                        DbManager.RegisterDeviceSerial(_pushSn, dev.DeviceName, machineNum);
+                        DbManager.RegisterDeviceSerial(deviceSerial, dev.DeviceName, machineNum);
 
                         // Write to device snapshot.
                         DbManager.UpsertDeviceSnapshot(
-                            _pushSn, machineNum, dev.DeviceName,
+                            deviceSerial, machineNum, dev.DeviceName,
                             credKey, emp.EmployeeName,
                             emp.IsActive,
                             string.Join(",", pushedCreds),
@@ -1253,7 +1251,7 @@ namespace AttendanceManager.Forms
         }
 
         // Push selected employees to ALL connected devices.
-        private void BtnPushAll_Click(List<AttendanceManager.Models.Device> connected,
+        private void PushToAllDevices(List<AttendanceManager.Models.Device> connected,
                                        List<Employee> toAdd)
         {
             // Pushes the same employees to every connected device in turn. For each device it
@@ -1302,17 +1300,17 @@ namespace AttendanceManager.Forms
                     int machineNum = dev.MachineNumber;
 
                     // ── Detect destination model and serial for this device ──────────────
-                    _ = sbxpc.SBXPCDLL.GetProductCode(machineNum, out string _dstModel);
+                    _ = sbxpc.SBXPCDLL.GetProductCode(machineNum, out string dstModel);
                     // Model, serial and fingerprint source are worked out per device, since each
                     // destination can need a different store.
-                    bool _dstIsP40 = (_dstModel ?? "").Contains("P40", StringComparison.OrdinalIgnoreCase);
+                    bool dstIsP40 = (dstModel ?? "").Contains("P40", StringComparison.OrdinalIgnoreCase);
 
-                    _ = sbxpc.SBXPCDLL.GetSerialNumber(machineNum, out string _bSn);
-                    _bSn = (_bSn ?? "").Trim();
-                    if (string.IsNullOrEmpty(_bSn)) _bSn = machineNum.ToString();
+                    _ = sbxpc.SBXPCDLL.GetSerialNumber(machineNum, out string deviceSerial);
+                    deviceSerial = (deviceSerial ?? "").Trim();
+                    if (string.IsNullOrEmpty(deviceSerial)) deviceSerial = machineNum.ToString();
 
-                    string? _pushFpSrc = SelectFpSourceDir(
-                        fpStoreRoot, _dstModel ?? "", _dstIsP40, out bool _hasAnyFp, out bool _p40Conflict);
+                    string? fpSourceDir = SelectFpSourceDir(
+                        fpStoreRoot, dstModel ?? "", dstIsP40, out _, out _);
 
                     // ── Disable, check users, push all ──────────────────────────────
                     if (!sbxpc.SBXPCDLL.EnableDevice(machineNum, 0))
@@ -1372,11 +1370,11 @@ namespace AttendanceManager.Forms
                             {
                                 int enrollNum = emp.EnrollNumber;
                                 string credKey = !string.IsNullOrEmpty(emp.BiometricId) ? emp.BiometricId : emp.EmpCode;
-                                pushCreds.TryGetValue(credKey, out var knownPrivilege);
-                                int privilege = knownPrivilege.Item2;
+                                pushCreds.TryGetValue(credKey, out var credInfo);
+                                int privilege = credInfo.Privilege;
                                 // The failure detail is discarded; only the per-device counts are
                                 // reported.
-                                if (PushOneEmployee(machineNum, enrollNum, emp, _pushFpSrc, out string _, privilege))
+                                if (PushOneEmployee(machineNum, enrollNum, emp, fpSourceDir, out string _, privilege))
                                 {
                                     devOk++;
                                     DbManager.GrantDeviceAccess(emp.EmpCode, machineNum);
@@ -1385,17 +1383,17 @@ namespace AttendanceManager.Forms
                                     var pCreds = new List<string>();
                                     if (!string.IsNullOrWhiteSpace(emp.CardNo))   pCreds.Add("Card");
                                     if (!string.IsNullOrWhiteSpace(emp.Password))  pCreds.Add("PW");
-                                    if (_pushFpSrc != null)
+                                    if (fpSourceDir != null)
                                     {
                                         for (int fi = 0; fi <= 9; fi++)
                                             if (System.IO.File.Exists(
-                                                System.IO.Path.Combine(_pushFpSrc, $"{enrollNum}_fp{fi}.dat")))
+                                                System.IO.Path.Combine(fpSourceDir, $"{enrollNum}_fp{fi}.dat")))
                                             { pCreds.Add("FP"); break; }
                                     }
 
-                                    DbManager.RegisterDeviceSerial(_bSn, dev.DeviceName, machineNum);
+                                    DbManager.RegisterDeviceSerial(deviceSerial, dev.DeviceName, machineNum);
                                     DbManager.UpsertDeviceSnapshot(
-                                        _bSn, machineNum, dev.DeviceName,
+                                        deviceSerial, machineNum, dev.DeviceName,
                                         credKey, emp.EmployeeName,
                                         emp.IsActive, string.Join(",", pCreds), privilege,
                                         emp.CardNo ?? "", emp.Password ?? "");
@@ -1446,7 +1444,7 @@ namespace AttendanceManager.Forms
             }
         }
 
-        // Pushes one employee to an already-enabled device.
+        // Pushes one employee to an already-disabled device.
         // Returns true on success; errorDetail is populated on failure.
         // privilege: 0=User, 1=Admin, 2=EnrollManager, 3=SetupManager.
         internal static bool PushOneEmployee(int machineNum, int enrollNum,
@@ -1765,7 +1763,7 @@ namespace AttendanceManager.Forms
                 Text = "Cancel",
                 Size = new Size(88, 32),
                 Anchor = AnchorStyles.Top | AnchorStyles.Right,
-                BackColor = Color.FromArgb(108, 117, 125),
+                BackColor = Theme.Secondary,
                 ForeColor = Color.White,
                 Font = new Font("Segoe UI", 9F),
                 DialogResult = DialogResult.Cancel
@@ -1813,7 +1811,7 @@ namespace AttendanceManager.Forms
             {
                 Text = instrText,
                 Font = new Font("Segoe UI", 9F),
-                ForeColor = Color.FromArgb(52, 58, 64),
+                ForeColor = Theme.TextSecondary,
                 Dock = DockStyle.Top,
                 Height = 26,
                 TextAlign = ContentAlignment.MiddleLeft
@@ -1824,7 +1822,7 @@ namespace AttendanceManager.Forms
                 Font = new Font("Segoe UI", 9.5F),
                 BorderStyle = BorderStyle.FixedSingle,
                 BackColor = Color.White,
-                ForeColor = Color.FromArgb(33, 37, 41),
+                ForeColor = Theme.TextPrimary,
                 ItemHeight = 26
             };
             foreach (var d in devices)
@@ -2082,10 +2080,10 @@ namespace AttendanceManager.Forms
             {
                 // Templates are fetched in enroll-number order, then slot order.
                 if (fpSaveDir != null)
-                    foreach (var kvp2 in templateNums.OrderBy(x => x.Key))
-                        foreach (int fpIdx in kvp2.Value.OrderBy(x => x))
+                    foreach (var userSlots in templateNums.OrderBy(x => x.Key))
+                        foreach (int fpIdx in userSlots.Value.OrderBy(x => x))
                         {
-                            prog.UpdateLabel($"Downloading fingerprints: user {kvp2.Key} slot {fpIdx}...");
+                            prog.UpdateLabel($"Downloading fingerprints: user {userSlots.Key} slot {fpIdx}...");
                             Application.DoEvents();
 
                             // 354 ints, the same length PushOneEmployee reads back.
@@ -2094,7 +2092,7 @@ namespace AttendanceManager.Forms
                                 System.Runtime.InteropServices.GCHandleType.Pinned);
                             try
                             {
-                                if (sbxpc.SBXPCDLL.GetEnrollData1(machineNum, kvp2.Key, fpIdx,
+                                if (sbxpc.SBXPCDLL.GetEnrollData1(machineNum, userSlots.Key, fpIdx,
                                         out int fpFlag, hTemplate.AddrOfPinnedObject(), out _))
                                 {
                                     // An all-zero buffer is treated as an empty slot and not
@@ -2104,7 +2102,7 @@ namespace AttendanceManager.Forms
                                     {
                                         using var fs = System.IO.File.Create(
                                             System.IO.Path.Combine(fpSaveDir,
-                                                $"{kvp2.Key}_fp{fpIdx}.dat"));
+                                                $"{userSlots.Key}_fp{fpIdx}.dat"));
                                         using var bw = new System.IO.BinaryWriter(fs);
                                         bw.Write(fpFlag);
                                         foreach (int v in fpTemplate) bw.Write(v);
