@@ -106,7 +106,7 @@ namespace AttendanceManager.Forms
                     .GetManifestResourceStream("AttendanceManager.app.ico");
                 if (stream == null) return;
                 _taskbarIcon = new System.Drawing.Icon(stream);
-                SendMessage(Handle, WM_SETICON, (nint)ICON_BIG, _taskbarIcon.Handle);
+                SendMessage(Handle, WM_SETICON, ICON_BIG, _taskbarIcon.Handle);
             } catch { }
         }
 
@@ -198,7 +198,7 @@ namespace AttendanceManager.Forms
                 BackColor     = Color.Transparent
             };
 
-            var lblNavDevice = new Label
+            var lblNavManagement = new Label
             {
                 Text      = "MANAGEMENT",
                 Width     = 200,
@@ -232,7 +232,7 @@ namespace AttendanceManager.Forms
             btnAttendance = MakeSidebarButton("\uE787", "Attendance");
             btnReport     = MakeSidebarButton("\uE9D2", "Report");
 
-            navFlow.Controls.Add(lblNavDevice);
+            navFlow.Controls.Add(lblNavManagement);
             navFlow.Controls.Add(btnDevices);
             navFlow.Controls.Add(btnOfficeManagement);
             navFlow.Controls.Add(btnEmployees);
@@ -309,9 +309,9 @@ namespace AttendanceManager.Forms
                 // clamped to 60..300. Example: sidebar 640 high, navigation 248 → 640−80−248−60 =
                 // 252 kept; a 900-high sidebar gives 512, capped at 300; a very short one still
                 // gets 60.
-                int navHeight    = 80;
+                int brandHeight  = 80;
                 int footerHeight = 60;
-                int available    = panelSidebar.Height - navHeight - navFlow.PreferredSize.Height - footerHeight;
+                int available    = panelSidebar.Height - brandHeight - navFlow.PreferredSize.Height - footerHeight;
                 int adHeight     = Math.Max(60, Math.Min(300, available));
                 pnlAd.Height     = adHeight;
             };

@@ -66,7 +66,7 @@ namespace AttendanceManager.Forms
             AutoScaleDimensions = new SizeF(7F, 15F);
             AutoScaleMode = AutoScaleMode.Font;
             Size = new Size(BaseW, BaseH);
-            MinimumSize = new Size(880, MinContentW);
+            MinimumSize = new Size(880, 560);
             StartPosition = FormStartPosition.CenterScreen;
             BackColor = Indigo;
 
@@ -135,12 +135,12 @@ namespace AttendanceManager.Forms
             {
                 var g = e.Graphics;
                 g.SmoothingMode = SmoothingMode.AntiAlias;
-                float sx = pnlWelcome.Width  / (float)980;
-                float sy = pnlWelcome.Height / (float)640;
-                Bzr(g,  61, -100f*sx, 160f*sy,  220f*sx, -80f*sy,  560f*sx,  -80f*sy,  700f*sx, 200f*sy);
-                Bzr(g,  46, -100f*sx, 320f*sy,  220f*sx,  80f*sy,  560f*sx,   80f*sy,  700f*sx, 360f*sy);
-                Bzr(g,  33, -100f*sx, 480f*sy,  220f*sx, 240f*sy,  560f*sx,  240f*sy,  700f*sx, 520f*sy);
-                Bzr(g,  20,  200f*sx,   0f*sy,  400f*sx, 150f*sy,  300f*sx,  400f*sy,  150f*sx, 580f*sy);
+                float sx = pnlWelcome.Width  / (float)BaseW;
+                float sy = pnlWelcome.Height / (float)BaseH;
+                DrawCurve(g,  61, -100f*sx, 160f*sy,  220f*sx, -80f*sy,  560f*sx,  -80f*sy,  700f*sx, 200f*sy);
+                DrawCurve(g,  46, -100f*sx, 320f*sy,  220f*sx,  80f*sy,  560f*sx,   80f*sy,  700f*sx, 360f*sy);
+                DrawCurve(g,  33, -100f*sx, 480f*sy,  220f*sx, 240f*sy,  560f*sx,  240f*sy,  700f*sx, 520f*sy);
+                DrawCurve(g,  20,  200f*sx,   0f*sy,  400f*sx, 150f*sy,  300f*sx,  400f*sy,  150f*sx, 580f*sy);
             };
 
             // Content - vertically centered with TableLayoutPanel
@@ -159,7 +159,7 @@ namespace AttendanceManager.Forms
             content.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));          // bottom spacer
 
             // Badge
-            var badge = BLC("FIRST-TIME SETUP",
+            var badge = FixedSizeLbl("FIRST-TIME SETUP",
                 new Font("Segoe UI", 9f, FontStyle.Bold), Indigo20,
                 ContentAlignment.MiddleCenter, 210, 28,
                 Color.FromArgb(20, 255, 255, 255));
@@ -204,7 +204,7 @@ namespace AttendanceManager.Forms
             pnlWelcome.Controls.Add(content);
 
             // Footer — docked to the bottom
-            var footerW = new Panel { Dock = DockStyle.Bottom, Height = 36,
+            var welcomeFooter = new Panel { Dock = DockStyle.Bottom, Height = 36,
                                        BackColor = Color.FromArgb(14,255,255,255) };
             // Footer left — version
             var leftLbl = L("NorvaRen · v" + Helpers.AppInfo.Version,
@@ -214,15 +214,15 @@ namespace AttendanceManager.Forms
             leftLbl.Padding = new Padding(14, 0, 0, 0);
 
             // Footer right — copyright
-            var centerLbl = L("Copyright © 2026 · Pellalix Technologies",
+            var rightLbl = L("Copyright © 2026 · Pellalix Technologies",
                 new Font("Segoe UI", 8.5f),
                 Color.FromArgb(45,255,255,255), ContentAlignment.MiddleRight);
-            centerLbl.Dock = DockStyle.Right; centerLbl.Width = 180;
-            centerLbl.Padding = new Padding(0, 0, 14, 0);
+            rightLbl.Dock = DockStyle.Right; rightLbl.Width = 180;
+            rightLbl.Padding = new Padding(0, 0, 14, 0);
 
-            footerW.Controls.Add(leftLbl);
-            footerW.Controls.Add(centerLbl);
-            pnlWelcome.Controls.Add(footerW);
+            welcomeFooter.Controls.Add(leftLbl);
+            welcomeFooter.Controls.Add(rightLbl);
+            pnlWelcome.Controls.Add(welcomeFooter);
         }
 
         void ShowForm()
@@ -277,7 +277,7 @@ namespace AttendanceManager.Forms
             lblHint.Dock = DockStyle.Left; lblHint.Width = 310;
             lblHint.Padding = new Padding(20, 0, 0, 0);
 
-            var foothbtnBox = new FlowLayoutPanel
+            var footButtons = new FlowLayoutPanel
             {
                 Dock = DockStyle.Right, AutoSize = true,
                 WrapContents = false, FlowDirection = FlowDirection.LeftToRight,
@@ -288,10 +288,10 @@ namespace AttendanceManager.Forms
             btnSignUp = Btn("Sign Up", Indigo60,    Color.White, Indigo60);
             btnBack.Click   += (s, e) => GoBack();
             btnSignUp.Click += (s, e) => DoSignUp();
-            foothbtnBox.Controls.Add(btnBack);
-            foothbtnBox.Controls.Add(btnSignUp);
+            footButtons.Controls.Add(btnBack);
+            footButtons.Controls.Add(btnSignUp);
             foot.Controls.Add(lblHint);
-            foot.Controls.Add(foothbtnBox);
+            foot.Controls.Add(footButtons);
             rightOuter.Controls.Add(foot);
 
             // Scrollable middle
@@ -479,7 +479,7 @@ namespace AttendanceManager.Forms
         // ============================================================
         // HELPERS
         // ============================================================
-        static Label BLC(string t, Font f, Color c, ContentAlignment a,
+        static Label FixedSizeLbl(string t, Font f, Color c, ContentAlignment a,
                          int w, int h, Color? bg = null)
         {
             var l = L(t, f, c, a);
@@ -507,7 +507,7 @@ namespace AttendanceManager.Forms
 
         static TextBox TB(string ph) =>
             new TextBox{ Font=new Font("Segoe UI",11f), BorderStyle=BorderStyle.FixedSingle,
-                         BackColor=Color.White, ForeColor=Color.FromArgb(26,18,40) };
+                         BackColor=Color.White, ForeColor=TextDark };
 
         static ComboBox CB(string[] items)
         {
@@ -569,11 +569,11 @@ namespace AttendanceManager.Forms
                 c.BackColor = Color.White;
         }
 
-        static void Bzr(Graphics g, int a,
+        static void DrawCurve(Graphics g, int alpha,
                         float x0, float y0, float x1, float y1,
                         float x2, float y2, float x3, float y3)
         {
-            using var p = new Pen(Color.FromArgb(a, 123, 51, 224), 1.3f);
+            using var p = new Pen(Color.FromArgb(alpha, Indigo60), 1.3f);
             g.DrawBezier(p, new PointF(x0, y0), new PointF(x1, y1),
                              new PointF(x2, y2), new PointF(x3, y3));
         }
