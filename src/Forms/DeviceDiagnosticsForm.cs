@@ -158,5 +158,5 @@ public class DeviceDiagnosticsForm : Form
     /// Values come out in decimal, which the settings loop relies on when it parses setting 20 and
     /// compares setting 26 with "1" and "2".
     /// </summary>
-    private string SafeUInt(Func<uint>   fn) { try { var v = fn(); return v.ToString(); } catch { return "ERROR"; } }
+    private string SafeUInt(Func<uint>   fn) { try { return fn().ToString(); } catch { return "ERROR"; } }
 }

@@ -119,7 +119,7 @@ public class DeviceDialog : Form
             Device.Port = int.TryParse(txtPort.Text, out int port) ? port : 5005;
             // A failed parse leaves machNum at 0, which the next line replaces with 1, as it does
             // any zero or negative entry.
-            int machNum = 1; int.TryParse(txtMachineNum.Text, out machNum);
+            int.TryParse(txtMachineNum.Text, out int machNum);
             Device.MachineNumber = machNum > 0 ? machNum : 1;
             Device.Password      = 0;
 

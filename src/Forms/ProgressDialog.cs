@@ -43,7 +43,7 @@ namespace AttendanceManager.Forms
                 Dock      = DockStyle.Fill,
                 TextAlign = ContentAlignment.MiddleCenter,
                 Font      = new Font("Segoe UI", 9f),
-                ForeColor = Color.FromArgb(52, 58, 64),
+                ForeColor = Theme.TextSecondary,
                 Padding   = new Padding(8, 0, 8, 0)
             };
 

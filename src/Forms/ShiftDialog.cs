@@ -26,7 +26,7 @@ namespace AttendanceManager.Forms
         private TextBox txtShiftCode = null!, txtShiftName = null!;
         private DateTimePicker dtpStart = null!, dtpEnd = null!;
         private NumericUpDown numLateTol = null!, numOTAfter = null!;
-        private ComboBox cboFWO = null!, cboSWO = null!;
+        private ComboBox cboFirstWeeklyOff = null!, cboSecondWeeklyOff = null!;
         private Button btnSave = null!, btnCancel = null!;
 
         public ShiftDialog(Shift? existing)
@@ -114,22 +114,22 @@ namespace AttendanceManager.Forms
             y += 54;
 
             AddLabel("First Weekly Off", 20, y);
-            cboFWO = new ComboBox
+            cboFirstWeeklyOff = new ComboBox
             {
                 Left = 20, Top = y + 16 + 2, Width = 155,
                 DropDownStyle = ComboBoxStyle.DropDownList
             };
-            cboFWO.Items.AddRange(WeekDays);
-            Controls.Add(cboFWO);
+            cboFirstWeeklyOff.Items.AddRange(WeekDays);
+            Controls.Add(cboFirstWeeklyOff);
 
             AddLabel("Second Weekly Off", 195, y);
-            cboSWO = new ComboBox
+            cboSecondWeeklyOff = new ComboBox
             {
                 Left = 195, Top = y + 16 + 2, Width = 155,
                 DropDownStyle = ComboBoxStyle.DropDownList
             };
-            cboSWO.Items.AddRange(WeekDays);
-            Controls.Add(cboSWO);
+            cboSecondWeeklyOff.Items.AddRange(WeekDays);
+            Controls.Add(cboSecondWeeklyOff);
             y += 64;
 
             var btnPanel = new Panel { Left = 0, Top = y, Width = ClientSize.Width, Height = 50, BackColor = Theme.FormPanel };
@@ -194,10 +194,10 @@ namespace AttendanceManager.Forms
             numOTAfter.Value = Shift.OTAfterMinutes;
             // An empty value becomes "Friday". A value not in WeekDays leaves SelectedIndex at -1,
             // and the next line then falls back to "None".
-            cboFWO.SelectedItem = string.IsNullOrEmpty(Shift.FirstWeeklyOff) ? "Friday" : Shift.FirstWeeklyOff;
-            if (cboFWO.SelectedIndex < 0) cboFWO.SelectedIndex = 0;
-            cboSWO.SelectedItem = string.IsNullOrEmpty(Shift.SecondWeeklyOff) ? "None" : Shift.SecondWeeklyOff;
-            if (cboSWO.SelectedIndex < 0) cboSWO.SelectedIndex = 0;
+            cboFirstWeeklyOff.SelectedItem = string.IsNullOrEmpty(Shift.FirstWeeklyOff) ? "Friday" : Shift.FirstWeeklyOff;
+            if (cboFirstWeeklyOff.SelectedIndex < 0) cboFirstWeeklyOff.SelectedIndex = 0;
+            cboSecondWeeklyOff.SelectedItem = string.IsNullOrEmpty(Shift.SecondWeeklyOff) ? "None" : Shift.SecondWeeklyOff;
+            if (cboSecondWeeklyOff.SelectedIndex < 0) cboSecondWeeklyOff.SelectedIndex = 0;
         }
 
         /// <summary>
@@ -260,8 +260,8 @@ namespace AttendanceManager.Forms
             Shift.OTAfterMinutes = (int)numOTAfter.Value;
             // Both combos are DropDownList and always have a selection after PopulateFields, so
             // these fallbacks match its defaults.
-            Shift.FirstWeeklyOff = cboFWO.SelectedItem?.ToString() ?? "Friday";
-            Shift.SecondWeeklyOff = cboSWO.SelectedItem?.ToString() ?? "None";
+            Shift.FirstWeeklyOff = cboFirstWeeklyOff.SelectedItem?.ToString() ?? "Friday";
+            Shift.SecondWeeklyOff = cboSecondWeeklyOff.SelectedItem?.ToString() ?? "None";
 
             try
             {

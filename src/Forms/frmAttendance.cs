@@ -111,7 +111,7 @@ namespace AttendanceManager.Forms
             pnlTop.Controls.Add(btnClearFilter);
 
             // ── Action card ────────────────────────────────────────────
-            FlowLayoutPanel pnlCsv = new()
+            FlowLayoutPanel pnlActions = new()
             {
                 Dock = DockStyle.Top,
                 AutoSize = true,
@@ -122,8 +122,8 @@ namespace AttendanceManager.Forms
             };
             btnDownload  = MakeButton("⬇  Download from Device", Theme.ButtonPrimary);
             btnExportCsv = MakeButton("↓  Export CSV",           Theme.SuccessDark);
-            pnlCsv.Controls.Add(btnDownload);
-            pnlCsv.Controls.Add(btnExportCsv);
+            pnlActions.Controls.Add(btnDownload);
+            pnlActions.Controls.Add(btnExportCsv);
 
             // ── Count label ────────────────────────────────────────────
             lblCount = new Label
@@ -230,7 +230,7 @@ namespace AttendanceManager.Forms
             // card takes the remaining space.
             Controls.Add(UiKit.WrapInCard(grid, DockStyle.Fill, 0, 16, 6));
 
-            Controls.Add(pnlCsv);
+            Controls.Add(pnlActions);
             Controls.Add(pnlTop);
             Controls.Add(header);
             Controls.Add(lblCount);
@@ -409,7 +409,7 @@ namespace AttendanceManager.Forms
             Application.DoEvents();
 
             int totalDownloaded = 0, devicesSucceeded = 0, devicesFailed = 0;
-            var errorDetails = new System.Text.StringBuilder();
+            var deviceResults = new System.Text.StringBuilder();
 
             try
             {
@@ -429,7 +429,7 @@ namespace AttendanceManager.Forms
                         // returns one entry per call until it reports false.
                         if (!SBXPCDLL.ReadAllGLogData(device.MachineNumber))
                         {
-                            errorDetails.AppendLine($"  • {device.DeviceName}: failed to read (device may have disconnected).");
+                            deviceResults.AppendLine($"  • {device.DeviceName}: failed to read (device may have disconnected).");
                             devicesFailed++;
                             continue;
                         }
@@ -463,12 +463,12 @@ namespace AttendanceManager.Forms
                         devicesSucceeded++;
                         // Success lines go into the same builder as failures so the summary lists
                         // every device in the order processed.
-                        errorDetails.AppendLine($"  • {device.DeviceName}: {records.Count} record(s) downloaded.");
+                        deviceResults.AppendLine($"  • {device.DeviceName}: {records.Count} record(s) downloaded.");
                     }
                     catch (Exception ex)
                     {
                         // Per-device errors are recorded and the loop moves on to the next device.
-                        errorDetails.AppendLine($"  • {device.DeviceName}: error — {ex.Message}");
+                        deviceResults.AppendLine($"  • {device.DeviceName}: error — {ex.Message}");
                         devicesFailed++;
                     }
                 }
@@ -484,7 +484,7 @@ namespace AttendanceManager.Forms
                     $"Download complete!\n\n" +
                     $"Devices: {devicesSucceeded} succeeded{(devicesFailed > 0 ? $", {devicesFailed} failed" : "")}\n" +
                     $"Total records downloaded: {totalDownloaded}\n\n" +
-                    errorDetails.ToString();
+                    deviceResults.ToString();
 
                 _main.SetStatus($"Downloaded {totalDownloaded} record(s) from {devicesSucceeded} device(s)");
                 MessageBox.Show(summary, "Download Complete",

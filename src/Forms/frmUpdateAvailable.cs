@@ -58,20 +58,20 @@ public class frmUpdateAvailable : Form
             Font = new Font("Segoe UI", 10F),
         };
 
-        var later = Btn("Cancel", Color.White, Theme.TextMuted, Theme.CardBorder);
-        later.Size = later.GetPreferredSize(Size.Empty);
-        later.Top = 145;
+        var cancel = Btn("Cancel", Color.White, Theme.TextMuted, Theme.CardBorder);
+        cancel.Size = cancel.GetPreferredSize(Size.Empty);
+        cancel.Top = 145;
         // Pins the button's right edge at x=360, which leaves a 20-pixel margin inside the
         // 380-wide client area; a preferred width of 80 gives Left=280.
-        later.Left = 360 - later.Width;
-        later.Click += (_, _) => { DialogResult = DialogResult.Cancel; Close(); };
+        cancel.Left = 360 - cancel.Width;
+        cancel.Click += (_, _) => { DialogResult = DialogResult.Cancel; Close(); };
 
         var download = Btn("Download", Theme.ButtonPrimary, Color.White, Theme.ButtonPrimary);
         download.Size = download.GetPreferredSize(Size.Empty);
         download.Top = 145;
         // Placed 10 pixels left of Cancel: with Cancel at 280 and a preferred width of 100,
         // Download starts at 170.
-        download.Left = later.Left - 10 - download.Width;
+        download.Left = cancel.Left - 10 - download.Width;
         download.Click += (_, _) =>
         {
             // Shell execution opens the link with the system's default handler; any exception is
@@ -84,7 +84,7 @@ public class frmUpdateAvailable : Form
 
         Controls.Add(lbl);
         Controls.Add(download);
-        Controls.Add(later);
+        Controls.Add(cancel);
         Controls.Add(header);
     }
 

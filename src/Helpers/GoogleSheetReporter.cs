@@ -98,7 +98,7 @@ namespace AttendanceManager.Helpers
         {
             try
             {
-                var response = await _http.GetAsync(ScriptUrl); // reuse existing field
+                var response = await _http.GetAsync(ScriptUrl);
                 response.EnsureSuccessStatusCode();
                 var json = await response.Content.ReadAsStringAsync();
                 using var doc = JsonDocument.Parse(json);
